@@ -60,7 +60,7 @@ public sealed class FboPool : IDisposable
 
         var tex = gl.GenTexture();
         gl.BindTexture(TextureTarget.Texture2D, tex);
-        gl.TexImage2D(TextureTarget.Texture2D, 0, InternalFormat.Rgba8,
+        gl.TexImage2D(TextureTarget.Texture2D, 0, (int)InternalFormat.Rgba8,
             (uint)width, (uint)height, 0, PixelFormat.Rgba, PixelType.UnsignedByte, null);
         gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)GLEnum.Linear);
         gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMagFilter, (int)GLEnum.Linear);

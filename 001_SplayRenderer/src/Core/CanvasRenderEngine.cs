@@ -680,7 +680,7 @@ public sealed class CanvasRenderEngine : IDisposable
             width,
             height,
             border: 0,
-            PixelFormat.Rgba,
+            Silk.NET.OpenGL.PixelFormat.Rgba,
             PixelType.UnsignedByte,
             null);
         gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)GLEnum.Linear);

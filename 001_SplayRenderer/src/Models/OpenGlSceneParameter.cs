@@ -53,7 +53,7 @@ namespace Splay.Renderer.Models
         }
 
         /// <summary>Creates a parameter with named options (e.g., mode selection).</summary>
-        public OpenGlSceneParameter(string name, byte defaultValue, string[] options)
+        public OpenGlSceneParameter(string name, byte defaultValue, params string[] options)
         {
             // With JSON the no-arg constructor runs and each property is set separately, so Value
             // stays 0 unless the JSON supplies it, even when DefaultValue is set.

@@ -12,7 +12,7 @@ namespace Splay.Renderer.Sources.Gl.Scenes
     /// Base class for simple full-screen shader scenes
     /// Handles common VAO/VBO setup and rendering pipeline
     /// </summary>
-    public abstract class BaseShaderScene : ISilkNetOpenGlScene
+    public abstract class BaseShaderScene : ISilkNetOpenGlScene, IGlContentSource
     {
         /// <summary>
         /// The vertex shader is shared by every scene; its output names must match the inputs each

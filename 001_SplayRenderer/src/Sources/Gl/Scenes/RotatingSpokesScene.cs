@@ -1,7 +1,6 @@
 using System.Numerics;
 using Silk.NET.OpenGL;
 using Splay.Renderer.Abstractions;
-using Splay.Renderer.Infrastructure;
 using Splay.Renderer.Interfaces;
 using Splay.Renderer.Models;
 

@@ -87,7 +87,7 @@ public sealed class VoronoiScene : BaseShaderScene, IStatefulScene
 		_gl.BindTexture(TextureTarget.Texture2D, _noiseTextureSilk);
 
 		fixed (byte* ptr = _noise)
-			_gl.TexImage2D(TextureTarget.Texture2D, 0, (int)InternalFormat.Rgba8, 256, 256, 0, PixelFormat.Rgba, PixelType.UnsignedByte, ptr);
+			_gl.TexImage2D(TextureTarget.Texture2D, 0, (int)InternalFormat.Rgba8, 256, 256, 0, Silk.NET.OpenGL.PixelFormat.Rgba, PixelType.UnsignedByte, ptr);
 
 		// ShaderToy uses LINEAR filtering and REPEAT wrapping
 		_gl.TexParameter(TextureTarget.Texture2D, TextureParameterName.TextureMinFilter, (int)TextureMinFilter.Linear);

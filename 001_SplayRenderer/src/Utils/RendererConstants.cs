@@ -1,0 +1,7 @@
+namespace Splay.Renderer.Utils;
+
+public static class RendererConstants
+{
+    public const int BytesPerPixelRgba = 4;
+    public const int BytesPerPixelRgb = 3;
+}
