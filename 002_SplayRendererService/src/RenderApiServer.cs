@@ -51,7 +51,7 @@ public static class RenderApiServer
     /// <summary>
     ///     Initializes the server with the render engine and splay-core port.
     /// </summary>
-    public static void Initialize(CanvasRenderEngine engine, string? engineError, int enginePort)
+    public static void Initialize(CanvasRenderEngine? engine, string? engineError, int enginePort)
     {
         _engine = engine;
         _engineError = engineError;
@@ -440,6 +440,11 @@ public static class RenderApiServer
                     }
                 }
 
+                // End bake: restore normal mode and re-enable preview. This comes before the
+                // composition reset, since a bake frame would set IsPhaseBake again.
+                canvas.RenderState?.EndBake();
+                gatherOutput.EndBake();
+
                 // Rewind composition so it continues from the beginning.
                 if (canvas.CompositionSource != null)
                 {
@@ -447,10 +452,6 @@ public static class RenderApiServer
                     canvas.CompositionSource.Seek(0);
                     canvas.CompositionSource.Playing = true;
                 }
-
-                // End bake: restore normal mode and re-enable preview.
-                canvas.RenderState?.EndBake();
-                gatherOutput.EndBake();
 
                 canvas.RenderState?.RemoveOutput(gatherOutput);
 

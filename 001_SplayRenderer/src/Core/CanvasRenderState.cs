@@ -143,6 +143,7 @@ public sealed class CanvasRenderState
                     GetOutputsSnapshot().Any(o => o.IsActive),
                 PlaybackMode.ManualPlay => true,
                 PlaybackMode.ManualPause => false,
+                PlaybackMode.Preview => true,
                 _ => false
             };
         }

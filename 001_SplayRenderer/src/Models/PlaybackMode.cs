@@ -18,5 +18,11 @@ public enum PlaybackMode
     /// <summary>
     /// Content frozen at current time.
     /// </summary>
-    ManualPause
+    ManualPause,
+
+    /// <summary>
+    /// Content drives time forward at wall-clock rate whether or not an output is active
+    /// (auto-tick allowed).
+    /// </summary>
+    Preview
 }

@@ -10,6 +10,12 @@ using Splay.Renderer.Composition.Models;
 
 public record BakeStatus(double Progress, string State);
 
+/// <summary>
+/// A bake of DurationMs at Fps frames per second into OutputPath on splay-core. With Loop, the
+/// frames run through one phase loop of CyclesPerLoop cycles.
+/// </summary>
+public record BakeRequest(int DurationMs, int Fps, bool Loop, int CyclesPerLoop, string OutputPath);
+
 public record CompositionRequest(CompositionDefinition Definition);
 
 /// <summary>
