@@ -25,8 +25,8 @@ public sealed class BakeGatherOutput(string id, int width, int height) : IOutput
         flat out vec3 vColor;
         void main() {
             ivec2 size = textureSize(uCanvas, 0);
-            ivec2 texel = clamp(ivec2(vec2(aPoint.x, 1.0 - aPoint.y) * vec2(size)), ivec2(0), size - 1);
-            vColor = texelFetch(uCanvas, texel, 0).rgb;
+            ivec2 fromTop = clamp(ivec2(aPoint * vec2(size)), ivec2(0), size - 1);
+            vColor = texelFetch(uCanvas, ivec2(fromTop.x, size.y - 1 - fromTop.y), 0).rgb;
             int columns = int(uGatherSize.x);
             vec2 slot = vec2(gl_VertexID % columns, gl_VertexID / columns);
             gl_Position = vec4((slot + 0.5) / uGatherSize * 2.0 - 1.0, 0.0, 1.0);
