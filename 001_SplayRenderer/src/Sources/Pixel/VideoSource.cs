@@ -1,6 +1,8 @@
 using Splay.Renderer.Abstractions;
 using System.Threading.Channels;
+using Splay.Renderer.Decoders.Video;
 using Splay.Renderer.Models;
+using Splay.Renderer.Utils;
 
 namespace Splay.Renderer.Sources.Pixel;
 
@@ -19,6 +21,7 @@ public sealed class VideoSource : IPixelContentSource
     private double _currentTimeSeconds;
     private bool _disposed;
     private bool _firstFrameReady;
+    private AsyncVideoDecoder? _decoder;
 
     public required string Id { get; init; }
     public required string Name { get; init; }
@@ -93,8 +96,48 @@ public sealed class VideoSource : IPixelContentSource
         if (_disposed)
             throw new ObjectDisposedException(nameof(VideoSource));
 
-        // Video decoding requires a platform-specific decoder implementation
-        throw new NotImplementedException("VideoSource requires a video decoder implementation. Wire up an IVideoDecoder for the Splay platform.");
+        // The platform's decoder, prefetching on a thread of its own; Initialize decodes the
+        // first frame.
+        var decoder = new AsyncVideoDecoder(VideoDecoderFactory.Create());
+        try
+        {
+            decoder.Initialize(FilePath);
+        }
+        catch
+        {
+            decoder.Dispose();
+            throw;
+        }
+
+        _decoder = decoder;
+        var info = decoder.VideoInfo!;
+        Width = info.Width;
+        Height = info.Height;
+        DurationSeconds = info.DurationSeconds;
+        FramesPerSecond = info.FramesPerSecond;
+        decoder.Start();
+
+        if (CopyDueFrame() && !_firstFrameReady)
+        {
+            _firstFrameReady = true;
+            OnFirstFrameReady?.Invoke();
+        }
+    }
+
+    /// <summary>
+    /// Makes the newest frame due at the current time the current frame.
+    /// </summary>
+    private bool CopyDueFrame()
+    {
+        byte[]? buffer = _currentFramePixels;
+        if (_decoder is null || !_decoder.CopyLatestFrame(ref buffer, out var width, out var height, out var format, CurrentTimeSeconds))
+            return false;
+
+        _currentFramePixels = buffer!;
+        _currentFrameWidth = width;
+        _currentFrameHeight = height;
+        _currentFrameFormat = format;
+        return true;
     }
 
     /// <summary>
@@ -118,6 +161,7 @@ public sealed class VideoSource : IPixelContentSource
             if (Loop)
             {
                 CurrentTimeSeconds = 0;
+                _decoder?.Seek(0);
             }
             else
             {
@@ -128,6 +172,10 @@ public sealed class VideoSource : IPixelContentSource
                 return;
             }
         }
+
+        // The decoder follows the playback time; the newest due frame becomes current.
+        _decoder?.AdvanceTime(CurrentTimeSeconds);
+        CopyDueFrame();
 
         // Signal that we need a new frame
         _stateChangedChannel.Writer.TryWrite(this);
@@ -146,7 +194,7 @@ public sealed class VideoSource : IPixelContentSource
 
         return new PixelFrame
         {
-            Pixels = _currentFramePixels,
+            Pixels = _currentFramePixels.AsSpan(0, PixelFormatUtils.GetBufferSize(_currentFrameWidth, _currentFrameHeight, _currentFrameFormat)),
             Width = _currentFrameWidth,
             Height = _currentFrameHeight,
             Format = _currentFrameFormat
@@ -165,6 +213,7 @@ public sealed class VideoSource : IPixelContentSource
         // duration is 0, so any seek lands on 0.
         timeSeconds = Math.Clamp(timeSeconds, 0, DurationSeconds);
         CurrentTimeSeconds = timeSeconds;
+        _decoder?.Seek(timeSeconds);
 
         // Signal that we need to decode a frame at this position
         _stateChangedChannel.Writer.TryWrite(this);
@@ -209,6 +258,8 @@ public sealed class VideoSource : IPixelContentSource
         // The flag is set before the channel completes so that a concurrent Update returns early
         // instead of writing to a closed channel.
         _disposed = true;
+        _decoder?.Dispose();
+        _decoder = null;
         _currentFramePixels = Array.Empty<byte>();
         _stateChangedChannel.Writer.Complete();
     }
