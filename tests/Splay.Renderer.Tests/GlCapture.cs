@@ -46,8 +46,11 @@ public sealed class GlCapture : IOutputTarget
         }
     }
 
-    /// <summary>Waits for a frame rendered after this call and returns it.</summary>
-    public byte[] NextFrame(int skip = 2)
+    /// <summary>
+    /// Waits for a frame rendered after this call and returns it; awaits between polls, so the
+    /// wait never holds the render thread that completed an engine task.
+    /// </summary>
+    public async Task<byte[]> NextFrameAsync(int skip = 2)
     {
         int start;
         lock (_lock) start = _frames;
@@ -57,7 +60,7 @@ public sealed class GlCapture : IOutputTarget
             lock (_lock)
                 if (_frames > start + skip && _rgba != null)
                     return _rgba;
-            Thread.Sleep(5);
+            await Task.Delay(5);
         }
         throw new TimeoutException("No frame rendered");
     }

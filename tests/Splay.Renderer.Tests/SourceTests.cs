@@ -30,7 +30,7 @@ public sealed class SourceTests(EngineFixture fixture)
         shader.Uniforms["tint"] = new Vector4(0f, 1f, 0f, 1f);
         var (_, capture) = await fixture.AddCanvasAsync("shader-source", shader, 16, 16);
 
-        var frame = capture.NextFrame();
+        var frame = await capture.NextFrameAsync();
         for (var i = 0; i < frame.Length; i += 4)
             Assert.Equal(new byte[] { 0, 255, 0, 255 }, frame[i..(i + 4)]);
     }

@@ -83,11 +83,11 @@ public sealed class VideoTests(EngineFixture fixture)
 
         var video = new VideoSource { Id = "canvas-video", Name = "canvas-video", FilePath = GreySteps, Loop = true };
         var (_, capture) = await fixture.AddCanvasAsync("video", video);
-        var first = capture.NextFrame();
+        var first = await capture.NextFrameAsync();
         Assert.Equal((32, 32 * 24 * 4), (capture.Width, first.Length));
         var later = first;
         for (var i = 0; i < 100 && later[0] <= first[0] + 50; i++)
-            later = capture.NextFrame(0);
+            later = await capture.NextFrameAsync(0);
         Assert.True(later[0] > first[0] + 50);
 
         using var missing = new VideoSource { Id = "missing", Name = "missing", FilePath = GreySteps + ".none" };

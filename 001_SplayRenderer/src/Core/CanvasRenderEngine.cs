@@ -510,6 +510,7 @@ public sealed class CanvasRenderEngine : IDisposable
                                 canvas.AdvanceBakeFrame();
 
                             RenderCanvas(canvas);
+                            ContributeLedPoints(canvas);
                         }
                         catch (Exception ex)
                         {
@@ -607,6 +608,22 @@ public sealed class CanvasRenderEngine : IDisposable
             {
                 try { output.ConsumeGlFbo(gl, canvas.Fbo, canvas.Configuration.Width, canvas.Configuration.Height); }
                 catch (Exception ex) { _logger.LogError(ex, "CanvasRenderEngine: Error in output '{OutputId}' for canvas '{CanvasName}'", output.Id, canvas.Name); }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Each active LED point provider's points contribute the colours they sampled from this
+    /// canvas's frame to the merge.
+    /// </summary>
+    private void ContributeLedPoints(CanvasRenderState canvas)
+    {
+        foreach (var output in canvas.GetOutputsSnapshot())
+        {
+            if (output is ILedPointProvider provider && output.IsActive)
+            {
+                foreach (var point in provider.GetLedPoints())
+                    _mergeEngine.Contribute(point, point.SampledR, point.SampledG, point.SampledB);
             }
         }
     }
@@ -840,15 +857,14 @@ public sealed class CanvasRenderEngine : IDisposable
             }
         }
 
-        var currentCount = _ledPointsWorkingSet.Count;
-
-        // Only reallocate the array if the number of points has changed
-        if (_cachedLedPoints.Length != currentCount)
+        // A changed set of points gets a new array, so the merge engine's reference check rebuilds
+        // its layout; an unchanged set keeps the cached one.
+        if (!_ledPointsWorkingSet.SetEquals(_cachedLedPoints))
         {
-            _cachedLedPoints = new LedPoint[currentCount];
+            _cachedLedPoints = new LedPoint[_ledPointsWorkingSet.Count];
+            _ledPointsWorkingSet.CopyTo(_cachedLedPoints);
         }
 
-        _ledPointsWorkingSet.CopyTo(_cachedLedPoints);
         return _cachedLedPoints;
     }
 

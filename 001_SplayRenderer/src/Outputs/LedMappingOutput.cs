@@ -15,7 +15,7 @@ namespace Splay.Renderer.Outputs;
 /// Uses PBO double-buffering for async GPU→CPU readback to minimize pipeline stalls.
 /// LED sampling buffer is 320x180 (not full resolution) to save memory.
 /// </remarks>
-public sealed class LedMappingOutput : IOutputTarget, IDisposable
+public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDisposable
 {
     /// <summary>
     /// Shared pool: a rented array may be longer than requested, so every read is sliced to
@@ -497,6 +497,9 @@ public sealed class LedMappingOutput : IOutputTarget, IDisposable
             }
         }
     }
+
+    /// <inheritdoc />
+    int ILedPointProvider.LedPointCount => TrackedPointCount;
 
     /// <summary>
     /// Gets a snapshot of the current tracked LED points.
