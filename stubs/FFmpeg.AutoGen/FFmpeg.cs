@@ -4,7 +4,7 @@
 // struct fields it reads at FFmpeg 5.1's offsets (LP64: x86-64 and arm64 alike, read from
 // Debian's headers with offsetof) and 5.1's enum values, and calls the real libraries.
 
-#pragma warning disable CS0649, IDE1006 // Fields are written by native code; names follow FFmpeg's.
+#pragma warning disable CS0649, CS8981, IDE1006 // Fields are written by native code; names follow FFmpeg's.
 
 using System.Runtime.InteropServices;
 using System.Text;

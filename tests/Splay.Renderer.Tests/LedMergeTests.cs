@@ -82,7 +82,8 @@ public sealed class LedMergeTests(EngineFixture fixture)
         Assert.Equal((150, 150, 25), await MergedAsync(average, c => c == (150, 150, 25)));
         Assert.Equal((255, 255, 50), await MergedAsync(additive, c => c == (255, 255, 50)));
         Assert.Equal((200, 100, 0), await MergedAsync(onlyFirst, c => c == (200, 100, 0)));
-        Assert.All(first.GetLedPoints(), p => Assert.True(p.SampledR is 100 or 200));
+        var sampled = first.GetLedPoints()[^1];
+        Assert.Equal((200, 100, 0), (sampled.SampledR, sampled.SampledG, sampled.SampledB));
 
         // A new set of as many points rebuilds the merge layout: the new point gets its colour.
         var replacement = P(LedBlendMode.LTP, 0.9, 0.1);
