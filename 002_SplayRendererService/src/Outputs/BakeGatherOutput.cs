@@ -2,6 +2,7 @@ using System.Threading.Channels;
 using Splay.Renderer.Abstractions;
 using Splay.Renderer.Core;
 using Splay.Renderer.Models;
+using Splay.Renderer.Utils;
 using Gl = Silk.NET.OpenGL;
 
 namespace Splay.Renderer.Service;
@@ -136,15 +137,8 @@ public sealed class BakeGatherOutput(string id, int width, int height) : IOutput
     }
 
     /// <summary>The gathered colours of the last frame, RGB24 in the points' order.</summary>
-    private void CopyRgb24To(byte[] destination)
-    {
-        for (var i = 0; i < _points.Count; i++)
-        {
-            destination[i * 3] = _rgba[i * 4];
-            destination[i * 3 + 1] = _rgba[i * 4 + 1];
-            destination[i * 3 + 2] = _rgba[i * 4 + 2];
-        }
-    }
+    private void CopyRgb24To(byte[] destination) =>
+        PixelFormatUtils.ConvertRgbaToRgb(_rgba.AsSpan(0, _points.Count * 4), destination);
 
     private unsafe void CreateGatherTarget(IGLContext gl)
     {
