@@ -4,6 +4,7 @@ using System.Net.WebSockets;
 using System.Threading.Channels;
 using Splay.Renderer.Abstractions;
 using Splay.Renderer.Models;
+using Splay.Renderer.Utils;
 
 namespace Splay.Renderer.Service;
 
@@ -123,7 +124,7 @@ public sealed class PreviewStreamOutput : IOutputTarget
 
     private static void ToRgb24TopFirst(Frame frame, byte[] rgb)
     {
-        var bytesPerPixel = frame.Format is PixelFormat.RGBA or PixelFormat.BGRA ? 4 : 3;
+        var bytesPerPixel = PixelFormatUtils.GetBytesPerPixel(frame.Format);
         var bgr = frame.Format is PixelFormat.BGRA or PixelFormat.BGR;
         var o = 0;
         for (var row = 0; row < frame.Height; row++)
