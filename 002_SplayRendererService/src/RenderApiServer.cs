@@ -191,14 +191,15 @@ public static class RenderApiServer
         // Create the actual scene and add it to the render engine.
         if (_engine != null && canvas.RenderState != null)
         {
+            // The new scene is made first, so a type that can't be rendered leaves the old one.
+            var scene = SceneRegistry.CreateScene(sceneType, id);
+            if (scene == null)
+                return Results.BadRequest(new { error = $"Scene type '{request.SceneType}' is not available for rendering." });
+
             // Dispose any previous scene.
             canvas.ActiveScene?.Dispose();
             canvas.CompositionSource?.Dispose();
             canvas.CompositionSource = null;
-
-            var scene = SceneRegistry.CreateScene(sceneType, id);
-            if (scene == null)
-                return Results.BadRequest(new { error = $"Scene type '{request.SceneType}' is not available for rendering." });
 
             canvas.ActiveScene = scene;
             await _engine.QueueSourceChangeAsync(canvas.RenderState, scene);
@@ -268,8 +269,14 @@ public static class RenderApiServer
         if (canvas.RenderState == null)
             return Results.StatusCode(503);
 
-        if (canvas.BakeCts != null)
-            return Results.Conflict(new { error = "A bake is already in progress." });
+        // Checked and claimed under one lock, so two requests can't both start a bake.
+        var cts = new CancellationTokenSource();
+        lock (canvas)
+        {
+            if (canvas.BakeCts != null)
+                return Results.Conflict(new { error = "A bake is already in progress." });
+            canvas.BakeCts = cts;
+        }
 
         // Convert pixel map points to LedPoint list.
         var ledPoints = canvas.PixelMap.Points.Select((p, i) => new LedPoint
@@ -305,8 +312,6 @@ public static class RenderApiServer
         }
 
         canvas.BakeStatus = new BakeStatus(0.0, "running");
-        var cts = new CancellationTokenSource();
-        canvas.BakeCts = cts;
 
         // Start bake in a background task.
         _ = Task.Run(() => RunBakeAsync(

@@ -45,6 +45,7 @@ public enum AVPixelFormat
 {
     AV_PIX_FMT_RGBA = 26,
     AV_PIX_FMT_VAAPI = 44,
+    AV_PIX_FMT_VDPAU = 98,
     AV_PIX_FMT_DXVA2_VLD = 51,
     AV_PIX_FMT_QSV = 114,
     AV_PIX_FMT_CUDA = 117,
@@ -145,7 +146,6 @@ public static unsafe class DynamicallyLoadedBindings
         ffmpeg._av_frame_free = (delegate* unmanaged<AVFrame**, void>)Export(avutil, "av_frame_free");
         ffmpeg._av_frame_unref = (delegate* unmanaged<AVFrame*, void>)Export(avutil, "av_frame_unref");
         ffmpeg._av_strerror = (delegate* unmanaged<int, byte*, nuint, int>)Export(avutil, "av_strerror");
-        ffmpeg._av_buffer_ref = (delegate* unmanaged<AVBufferRef*, AVBufferRef*>)Export(avutil, "av_buffer_ref");
         ffmpeg._av_hwdevice_find_type_by_name = (delegate* unmanaged<byte*, AVHWDeviceType>)Export(avutil, "av_hwdevice_find_type_by_name");
         ffmpeg._av_hwdevice_ctx_create = (delegate* unmanaged<AVBufferRef**, AVHWDeviceType, byte*, AVDictionary*, int, int>)Export(avutil, "av_hwdevice_ctx_create");
         ffmpeg._av_hwframe_transfer_data = (delegate* unmanaged<AVFrame*, AVFrame*, int, int>)Export(avutil, "av_hwframe_transfer_data");
@@ -197,7 +197,6 @@ public static unsafe class ffmpeg
     internal static delegate* unmanaged<AVFrame**, void> _av_frame_free;
     internal static delegate* unmanaged<AVFrame*, void> _av_frame_unref;
     internal static delegate* unmanaged<int, byte*, nuint, int> _av_strerror;
-    internal static delegate* unmanaged<AVBufferRef*, AVBufferRef*> _av_buffer_ref;
     internal static delegate* unmanaged<byte*, AVHWDeviceType> _av_hwdevice_find_type_by_name;
     internal static delegate* unmanaged<AVBufferRef**, AVHWDeviceType, byte*, AVDictionary*, int, int> _av_hwdevice_ctx_create;
     internal static delegate* unmanaged<AVFrame*, AVFrame*, int, int> _av_hwframe_transfer_data;
@@ -231,7 +230,6 @@ public static unsafe class ffmpeg
     public static void av_frame_free(AVFrame** frame) => _av_frame_free(frame);
     public static void av_frame_unref(AVFrame* frame) => _av_frame_unref(frame);
     public static int av_strerror(int errnum, byte* errbuf, ulong errbuf_size) => _av_strerror(errnum, errbuf, (nuint)errbuf_size);
-    public static AVBufferRef* av_buffer_ref(AVBufferRef* buf) => _av_buffer_ref(buf);
 
     public static AVHWDeviceType av_hwdevice_find_type_by_name(string name)
     {

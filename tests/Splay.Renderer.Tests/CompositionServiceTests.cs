@@ -5,10 +5,11 @@ namespace Splay.Renderer.Tests;
 [Collection("service")]
 public sealed class CompositionServiceTests(ServiceFixture service)
 {
-    private static object Wash(double r, double g, double b, string mix = "Override") => new
+    private static object Wash(double r, double g, double b, string mix = "Override", double opacity = 1) => new
     {
         type = "Wash",
         mix,
+        opacity,
         properties = new { red = new { value = r }, green = new { value = g }, blue = new { value = b } },
     };
 
@@ -24,6 +25,12 @@ public sealed class CompositionServiceTests(ServiceFixture service)
         var set = await service.PostAsync("/api/canvas/layers/composition", new { definition = new { duration = 4, effects = new[] { Wash(1, 0, 0) } } });
         Assert.Equal(1, (await ServiceFixture.JsonAsync(set)).GetProperty("effectCount").GetInt32());
         await preview.FrameAsync(frame => All(frame, 255, 0, 0));
+        // A scene type that can't be rendered leaves the composition in place.
+        Assert.Equal(HttpStatusCode.BadRequest, (await service.PostAsync("/api/canvas/layers/scene", new { sceneType = "VideoScene" })).StatusCode);
+
+        // The bottom layer mixes over black with its opacity.
+        (await service.PatchAsync("/api/canvas/layers/composition", new { effects = new[] { Wash(1, 0, 0, opacity: 0.5) } })).EnsureSuccessStatusCode();
+        await preview.FrameAsync(frame => Math.Abs(preview.At(frame, 3, 3).R - 128) <= 1 && preview.At(frame, 3, 3).G == 0);
 
         (await service.PatchAsync("/api/canvas/layers/composition", new { effects = new[] { Wash(1, 0, 0), Wash(0, 0, 1, "Additive") } })).EnsureSuccessStatusCode();
         await preview.FrameAsync(frame => All(frame, 255, 0, 255));
@@ -40,6 +47,15 @@ public sealed class CompositionServiceTests(ServiceFixture service)
         {
             (await service.PatchAsync("/api/canvas/layers/composition", new { effects = new[] { new { type } } })).EnsureSuccessStatusCode();
             await preview.FrameAsync(frame => frame.Any(b => b != 0));
+        }
+
+        // The palette colour mode lights each effect that has it.
+        foreach (var type in new[] { "Wash", "Chase", "Spot", "Strobe" })
+        {
+            (await service.PatchAsync("/api/canvas/layers/composition", new { effects = Array.Empty<object>() })).EnsureSuccessStatusCode();
+            await preview.FrameAsync(frame => All(frame, 0, 0, 0));
+            (await service.PatchAsync("/api/canvas/layers/composition", new { effects = new[] { new { type, colorMode = "Cycle" } } })).EnsureSuccessStatusCode();
+            await preview.FrameAsync(frame => preview.At(frame, 8, 4) != (0, 0, 0));
         }
 
         // A Shader layer hosts a scene: plasma is neither black nor one flat colour.

@@ -27,6 +27,9 @@ public sealed class ServiceTests(ServiceFixture service)
             plasma.GetProperty("parameters").EnumerateArray().Select(p => p.GetProperty("name").GetString()));
         Assert.Equal(["Off", "On"], plasma.GetProperty("parameters")[3].GetProperty("options").EnumerateArray().Select(o => o.GetString()));
         Assert.False(plasma.GetProperty("phaseLoopable").GetBoolean());
+        // Pie's mode labels follow its value bands of 64: Restart, Continuous, Inverse, Bounce.
+        Assert.Equal(["Restart", "Continuous", "Inverse", "Bounce"], scenes.Single(s => s.GetProperty("id").GetString() == "Pie")
+            .GetProperty("parameters")[0].GetProperty("options").EnumerateArray().Select(o => o.GetString()));
         Assert.True(scenes.Single(s => s.GetProperty("id").GetString() == "Lines").GetProperty("phaseLoopable").GetBoolean());
     }
 

@@ -89,6 +89,7 @@ public sealed class UtilityTests : IDisposable
             Assert.Throws<ArgumentException>(() => PathSanitizer.SanitizePath(" "));
             Assert.True(PathSanitizer.IsWithinDirectory(file, _dir));
             Assert.False(PathSanitizer.IsWithinDirectory(_dir + "-sibling/x", _dir));
+            Assert.False(PathSanitizer.IsWithinDirectory(_dir.ToUpperInvariant() + "/x", _dir));
 
             Assert.Equal(Path.Combine(_dir, "out.bin"), InputValidator.ValidateOutputFilePath(Path.Combine(_dir, "out.bin"), _dir));
             Assert.Throws<DirectoryNotFoundException>(() => InputValidator.ValidateOutputFilePath(Path.Combine(_dir, "no", "out.bin")));

@@ -6,7 +6,8 @@ namespace Splay.Renderer.Tests;
 /// <summary>
 /// Data/grey-steps.mp4: 32x24, 10 frames at 10 fps, frame N a grey of luma N × 25, made with
 /// ffmpeg -f lavfi -i color=c=black:s=32x24:r=10:d=1 -vf geq=lum='N*25':cb=128:cr=128
-/// -c:v mpeg4 -g 1 -q:v 2 -pix_fmt yuv420p grey-steps.mp4
+/// -c:v mpeg4 -g 1 -q:v 2 -pix_fmt yuv420p grey-steps.mp4; Data/grey-steps.m4v: the same frames as a
+/// raw stream that reports no duration, made with ffmpeg -i grey-steps.mp4 -c copy -bsf:v dump_extra -f m4v grey-steps.m4v
 /// </summary>
 [Collection("engine")]
 public sealed class VideoTests(EngineFixture fixture)
@@ -92,5 +93,14 @@ public sealed class VideoTests(EngineFixture fixture)
 
         using var missing = new VideoSource { Id = "missing", Name = "missing", FilePath = GreySteps + ".none" };
         Assert.Throws<InvalidOperationException>(missing.Initialize);
+    }
+
+    [Fact]
+    public void AStreamWithoutADurationStillDecodes()
+    {
+        using var decoder = VideoDecoderFactory.Create();
+        decoder.Initialize(Path.ChangeExtension(GreySteps, ".m4v"));
+        Assert.Equal(0.0, decoder.GetVideoInfo().DurationSeconds);
+        Assert.Equal(32 * 24 * 4, decoder.DecodeFrame(0.5).Pixels.Length);
     }
 }

@@ -99,6 +99,8 @@ public sealed class CompositionSource : IGlContentSource, ITimeTrackingContentSo
         _compositor = null;
         _fboPool = null;
         _gl = null;
+        // The effects are gone, so the next RenderToFbo after Initialize builds them again.
+        _definitionDirty = true;
     }
 
     public void Update(double deltaTime)
@@ -180,20 +182,18 @@ public sealed class CompositionSource : IGlContentSource, ITimeTrackingContentSo
         gl.Disable(EnableCap.DepthTest);
         gl.Disable(EnableCap.ScissorTest);
 
-        // First effect: render directly to FBO A (base starts as black)
+        // The base starts as black in FBO A
         gl.BindFramebuffer(FramebufferTarget.Framebuffer, _fboPool.FboA);
         gl.Viewport(0, 0, (uint)width, (uint)height);
         gl.ClearColor(0f, 0f, 0f, 1f);
         gl.Clear((uint)ClearBufferMask.ColorBufferBit);
 
-        visibleEffects[0].effect.RenderToFbo(gl, _fboPool.FboA, width, height, visibleEffects[0].def, time, duration, loop, phase, cycles);
-
         // Track result location
         var resultFbo = _fboPool.FboA;
         var resultTex = _fboPool.TexA;
 
-        // Composite additional effects with ping-pong
-        for (var i = 1; i < visibleEffects.Count; i++)
+        // Composite every effect, the bottom one too, with its mix and opacity (ping-pong)
+        for (var i = 0; i < visibleEffects.Count; i++)
         {
             var (effect, def) = visibleEffects[i];
 

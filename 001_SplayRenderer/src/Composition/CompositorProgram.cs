@@ -44,9 +44,9 @@ public sealed class CompositorProgram : IDisposable
 
             vec4 result;
             if (uMixMode == 0) {
-                // Override (alpha-over)
+                // Override (alpha-over; effects write premultiplied colour)
                 float a = layer.a * uOpacity;
-                result = mix(base_, vec4(layer.rgb, 1.0), a);
+                result = base_ * (1.0 - a) + vec4(layer.rgb * uOpacity, a);
             } else if (uMixMode == 1) {
                 // Additive
                 result = min(base_ + layer * uOpacity, vec4(1.0));

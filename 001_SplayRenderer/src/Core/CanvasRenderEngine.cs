@@ -230,21 +230,22 @@ public sealed class CanvasRenderEngine : IDisposable
     /// </summary>
     public Task ResizeCanvasAsync(CanvasRenderState canvas, RenderConfiguration newConfig)
     {
-        // When the size is unchanged, no GL work is needed. The new configuration is applied at
-        // once on the caller's thread instead of being queued.
-        if (canvas.Configuration.Width == newConfig.Width &&
-            canvas.Configuration.Height == newConfig.Height)
-        {
-            canvas.Configuration = newConfig;
-            return Task.CompletedTask;
-        }
-
         var tcs = new TaskCompletionSource();
 
         _pendingCommands.Enqueue(() =>
         {
             try
             {
+                // When the size is unchanged, no GL work is needed. The new configuration is still
+                // applied in queue order, so a resize queued before it cannot overtake it.
+                if (canvas.Configuration.Width == newConfig.Width &&
+                    canvas.Configuration.Height == newConfig.Height)
+                {
+                    canvas.Configuration = newConfig;
+                    tcs.SetResult();
+                    return;
+                }
+
                 // The old handles are freed before the configuration changes, and CreateCanvasFbo
                 // then reads the new width and height. If creation throws, the canvas is left with
                 // zero handles.
@@ -437,7 +438,8 @@ public sealed class CanvasRenderEngine : IDisposable
                         // The flag is cleared before the resize runs, so one request resizes only
                         // once.
                         canvas.ResolutionOptimizationRequested = false;
-                        OptimizeCanvasResolution(canvas);
+                        try { OptimizeCanvasResolution(canvas); }
+                        catch (Exception ex) { _logger.LogError(ex, "CanvasRenderEngine: Failed to optimize resolution of canvas '{CanvasName}'", canvas.Name); }
                     }
 
                     // Handle playback state changes and looping
@@ -544,6 +546,9 @@ public sealed class CanvasRenderEngine : IDisposable
         {
             _logger.LogCritical(ex, "CanvasRenderEngine: Render loop crashed unexpectedly");
         }
+
+        // Released so that Dispose can make the context current on its own thread.
+        _window.GLContext?.Clear();
     }
 
     private void RenderCanvas(CanvasRenderState canvas)
@@ -648,6 +653,7 @@ public sealed class CanvasRenderEngine : IDisposable
         catch (Exception ex)
         {
             _logger.LogError(ex, "CanvasRenderEngine: Failed to initialize source for canvas '{CanvasName}'", canvas.Name);
+            throw; // the render loop skips the canvas for this frame
         }
     }
 
@@ -765,6 +771,10 @@ public sealed class CanvasRenderEngine : IDisposable
         // The render loop is stopped first, so it no longer iterates the canvases and sources torn
         // down below.
         Stop();
+
+        // The GL deletions below need the context current on this thread.
+        try { _window?.MakeCurrent(); }
+        catch (Exception ex) { _logger.LogWarning(ex, "CanvasRenderEngine: Failed to make GL context current for dispose"); }
 
         // Deinitialize all sources
         foreach (var source in _initializedSources)

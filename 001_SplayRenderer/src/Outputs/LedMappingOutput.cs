@@ -305,6 +305,9 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
                 _glPixelBuffer.AsSpan(0, bufferSize),
                 SamplingWidth, SamplingHeight, isGlCoordinates: true);
         }
+
+        // Unbound so the caller's later drawing does not land in the sampling target.
+        gl.BindFramebuffer(Silk.NET.OpenGL.FramebufferTarget.Framebuffer, 0);
     }
 
     /// <inheritdoc />

@@ -103,12 +103,13 @@ public static class PathSanitizer
         if (!normalizedAllowed.EndsWith(Path.DirectorySeparatorChar))
         {
             // The trailing separator stops "C:\media" from matching "C:\media2\clip.mp4". The
-            // comparison below ignores case on every platform.
+            // comparison below ignores case only where the file system does (Windows, macOS).
             normalizedAllowed += Path.DirectorySeparatorChar;
         }
         
         // Check if the normalized path starts with the allowed directory
-        return normalizedPath.StartsWith(normalizedAllowed, StringComparison.OrdinalIgnoreCase);
+        return normalizedPath.StartsWith(normalizedAllowed,
+            OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
     }
     
     /// <summary>

@@ -155,6 +155,7 @@ void main() {
         _shader.SetUniform(_uColorMode, (int)definition.ColorMode);
         _shader.SetUniform(_uColor, new Vector4(red, green, blue, 1));
         _shader.SetUniform(_uColor2, new Vector4(red2, green2, blue2, 1));
+        SetPalette();
         // The same time value drives color cycling, but the shader ignores it while looping and
         // uses phase * colorSpeed instead.
         _shader.SetUniform(_uColorTime, time);

@@ -1,3 +1,4 @@
+using System.Numerics;
 using Silk.NET.OpenGL;
 using Splay.Renderer.Abstractions;
 using Splay.Renderer.Composition.Models;
@@ -52,6 +53,8 @@ public abstract class Effect : IDisposable
         // Uniform locations are cached here because a linked shader now exists; looking them up
         // before this point would fail.
         CacheUniformLocations();
+        for (var i = 0; i < Palette.Length; i++)
+            _uPalette[i] = _shader.GetUniformLocation($"uPalette[{i}]");
     }
 
     /// <summary>
@@ -120,6 +123,16 @@ public abstract class Effect : IDisposable
     }
 
     /// <summary>
+    /// Set the four colours that the palette colour mode (Cycle) blends through. Call between
+    /// BeginRender() and DrawQuad() in effects whose shader has uPalette.
+    /// </summary>
+    protected void SetPalette()
+    {
+        for (var i = 0; i < Palette.Length; i++)
+            _shader.SetUniform(_uPalette[i], Palette[i]);
+    }
+
+    /// <summary>
     /// Draw the fullscreen quad. Call at the end of Render().
     /// </summary>
     protected void DrawQuad()
@@ -155,6 +168,10 @@ void main() {
     gl_Position = vec4(aPos, 0.0, 1.0);
 }";
 
+    /// <summary>The palette of the Cycle colour mode: red, green, blue, white.</summary>
+    private static readonly Vector4[] Palette = [new(1, 0, 0, 1), new(0, 1, 0, 1), new(0, 0, 1, 1), new(1, 1, 1, 1)];
+
+    private readonly int[] _uPalette = new int[Palette.Length];
     private BufferObject<float>? _vbo;
     private uint _vao;
     protected IGLContext _gl = null!;

@@ -129,6 +129,7 @@ public sealed class SpotEffect : Effect
         _shader.SetUniform(_uShape, shape);
         _shader.SetUniform(_uColorMode, (int)definition.ColorMode);
         _shader.SetUniform(_uColor, new System.Numerics.Vector4(r, g, b, 1f));
+        SetPalette();
         _shader.SetUniform(_uColorTime, time);
         _shader.SetUniform(_uColorSpeed, colorSpeed);
         // Keeps a round spot circular on non-square targets. The shader scales both the pixel x

@@ -94,6 +94,7 @@ public sealed class StrobeEffect : Effect
         _shader.SetUniform(_uTime, time);
         _shader.SetUniform(_uColorMode, (int)definition.ColorMode);
         _shader.SetUniform(_uColor, new System.Numerics.Vector4(r, g, b, 1f));
+        SetPalette();
         _shader.SetUniform(_uPhase, phase);
         _shader.SetUniform(_uLoop, loop ? 1 : 0);
 

@@ -76,6 +76,7 @@ public sealed class WashEffect : Effect
         _shader.SetUniform(_uIntensity, intensity);
         _shader.SetUniform(_uColorMode, (int)definition.ColorMode);
         _shader.SetUniform(_uColor, new System.Numerics.Vector4(r, g, b, 1f));
+        SetPalette();
         // Ignored by the shader while looping, when phase drives the color.
         _shader.SetUniform(_uColorTime, time);
         _shader.SetUniform(_uColorSpeed, colorSpeed);

@@ -105,7 +105,8 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
                 {
                     Width = _outputWidth,
                     Height = _outputHeight,
-                    DurationSeconds = videoStream->duration * ffmpeg.av_q2d(timeBase),
+                    // A stream that reports no duration (AV_NOPTS_VALUE) gives 0, not a negative length.
+                    DurationSeconds = Math.Max(0, videoStream->duration * ffmpeg.av_q2d(timeBase)),
                     FramesPerSecond = ffmpeg.av_q2d(frameRate),
                     Codec = ffmpeg.avcodec_get_name(_codecContext->codec_id) ?? "unknown",
                     PixelFormat = PixelFormat.RGBA
@@ -156,8 +157,8 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
                 int ret = ffmpeg.av_hwdevice_ctx_create(&hwCtx, deviceType, null, null, 0);
                 if (ret >= 0 && hwCtx != null)
                 {
-                    // Takes a new reference for the codec context.
-                    _codecContext->hw_device_ctx = ffmpeg.av_buffer_ref(hwCtx);
+                    // The codec context takes over the reference that av_hwdevice_ctx_create made.
+                    _codecContext->hw_device_ctx = hwCtx;
                     _useHardwareAccel = true;
                 }
                 else
@@ -303,10 +304,12 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
                 long sendStart = Stopwatch.GetTimestamp();
                 // avcodec_send_packet: (AVCodecContext* avctx, AVPacket* avpkt) -> int
                 ret = ffmpeg.avcodec_send_packet(_codecContext, _packet);
-                ffmpeg.av_packet_unref(_packet);
-                // After a rejected packet, the loop moves on to the next packet without calling
-                // receive.
-                if (ret < 0)
+                // EAGAIN means a decoded frame waits to be received first: the packet is kept and
+                // sent again after the receive below. Any other rejected packet is skipped.
+                bool decoderFull = ret == ffmpeg.AVERROR(ffmpeg.EAGAIN);
+                if (!decoderFull)
+                    ffmpeg.av_packet_unref(_packet);
+                if (ret < 0 && !decoderFull)
                 {
                     // Error sending packet, try next
                     continue;
@@ -319,6 +322,11 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
                 long receiveStart = Stopwatch.GetTimestamp();
                 // avcodec_receive_frame: (AVCodecContext* avctx, AVFrame* frame) -> int
                 ret = ffmpeg.avcodec_receive_frame(_codecContext, _frame);
+                if (decoderFull)
+                {
+                    ffmpeg.avcodec_send_packet(_codecContext, _packet);
+                    ffmpeg.av_packet_unref(_packet);
+                }
                 receiveTime += (Stopwatch.GetTimestamp() - receiveStart) * 1000.0 / Stopwatch.Frequency;
                 if (ret == 0)
                 {
@@ -397,6 +405,7 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
                         _frame->format == (int)AVPixelFormat.AV_PIX_FMT_DXVA2_VLD ||
                         _frame->format == (int)AVPixelFormat.AV_PIX_FMT_VIDEOTOOLBOX ||
                         _frame->format == (int)AVPixelFormat.AV_PIX_FMT_VAAPI ||
+                        _frame->format == (int)AVPixelFormat.AV_PIX_FMT_VDPAU ||
                         _frame->format == (int)AVPixelFormat.AV_PIX_FMT_CUDA ||
                         _frame->format == (int)AVPixelFormat.AV_PIX_FMT_QSV;
         if (isHwFrame)

@@ -328,7 +328,24 @@ public sealed class AvFoundationDecoder : IVideoDecoder
             throw new InvalidOperationException("Decoder not initialized");
         }
 
-        SeekInternal(timeSeconds);
+        // The read lock keeps Dispose from closing the handle while the native seek runs.
+        try
+        {
+            _disposeLock.EnterReadLock();
+        }
+        catch (ObjectDisposedException)
+        {
+            return;
+        }
+        try
+        {
+            if (!_disposed)
+                SeekInternal(timeSeconds);
+        }
+        finally
+        {
+            _disposeLock.ExitReadLock();
+        }
     }
 
     private void SeekInternal(double timeSeconds)

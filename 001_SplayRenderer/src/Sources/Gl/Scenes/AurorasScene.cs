@@ -51,7 +51,7 @@ in vec2 isf_FragNormCoord;
 #define gl_FragColor isf_FragColor
 out vec4 gl_FragColor;
 
-#define time (TIME * speed * 10.0)
+#define time (TIME * 10.0)
 
 mat2 mm2(in float a){float c = cos(a), s = sin(a);return mat2(c,s,-s,c);}
 mat2 m2 = mat2(0.95534, 0.29552, -0.29552, 0.95534);
@@ -286,8 +286,8 @@ void main()
         
         // Speed: 64 -> 1.0 (default speed)
         float speed = _speed.Value / 64f;
-        // At the default 64, speed is 1.0; 128 doubles it and 0 freezes the shader's own
-        // time-based motion.
+        // At the default 64, speed is 1.0; 128 doubles it and 0 freezes the motion. UpdateState
+        // applies it to TIME, so the shader's time does not multiply by it again.
         _shader.SetUniform(_speedLocation, speed);
         
         // Complexity: 0-255 -> 1-10 range

@@ -186,8 +186,8 @@ void main() {
             float forceValue = _force.Value / 25.5f; // 0-10
             _shader.SetUniform(_forceLocation, forceValue);
 
-            // HueShift: 0 to 2π full color wheel rotation
-            float hueShiftValue = _hueShift.Value / 255f * 6.28318f;
+            // HueShift: 0 to 2; the shader multiplies it by pi, so the range is one full turn
+            float hueShiftValue = _hueShift.Value / 255f * 2f;
             _shader.SetUniform(_hueShiftLocation, hueShiftValue);
 
             // GlowSize: 0.01 to 0.2 glow intensity

@@ -42,7 +42,7 @@ const float PI2 = 2.0 * PI;
 
 void main()
 {
-    float tm = (TIME + 20.0) * 0.005 * speed;
+    float tm = (TIME + 20.0) * 0.005;
 
     vec2 p = (isf_FragNormCoord - 0.5) * 1.5;
     if(RENDERSIZE.x < RENDERSIZE.y)
@@ -73,7 +73,7 @@ void main()
         float fade = 0.5 + power * 0.1 * tan(ang);
 
         vec2 star_pos = vec2(cos(ang2) * amp, -sin(ang2) * amp);
-        gradient += (cos(cang + colorsep) + 1.0 / 2.0) * ((fade / 384.0) / pow(length(star_pos - p), 1.5)) * fade;
+        gradient += ((cos(cang + colorsep) + 1.0) / 2.0) * ((fade / 384.0) / pow(length(star_pos - p), 1.5)) * fade;
     }
 
     // Apply background darkness to reduce glow wash-out
@@ -253,8 +253,8 @@ void main()
         _shader.SetUniform(_tIMELocation, _time);
         _shader.SetUniform(_rENDERSIZELocation, new Vector2(width, height));
 
-        // The same divisor is used in UpdateState, which means speed scales the animation twice:
-        // once through the accumulated time and again through the shader's speed uniform.
+        // The same divisor is used in UpdateState, which applies speed to the accumulated time;
+        // the shader's time does not multiply by it again.
         var normalizedSpeed = _speed.Value / 64.0f;
         _shader.SetUniform(_speedLocation, normalizedSpeed);
 
@@ -294,8 +294,8 @@ void main()
     /// <inheritdoc/>
     public void UpdateState(double deltaTime)
     {
-        // This must use the same normalisation as Render so that both the time step and the shader
-        // speed stay in proportion.
+        // The same normalisation as Render; speed scales only this time step, so a change of speed
+        // changes the pace without moving the particles.
         var normalizedSpeed = _speed.Value / 64.0f;
         // The two constants multiply to 0.96, so time advances 0.96 × speed per second no matter
         // the frame rate, since deltaTime is in seconds.

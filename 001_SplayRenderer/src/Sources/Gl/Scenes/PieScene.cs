@@ -120,7 +120,7 @@ void main() {
         // Mode values are read in bands of 64. From 0 to 63 the fill restarts, from 64 to 127 it
         // runs continuously, from 128 to 191 it inverts, and from 192 to 255 it bounces. This
         // order matches the listed labels, so the switch in Render depends on it.
-        _mode = new("Mode", 0, "Restart", "Bounce", "Inverse", "Continuous");
+        _mode = new("Mode", 0, "Restart", "Continuous", "Inverse", "Bounce");
         _startAngle = new("StartAngle", 0);
         _angleEnd = new("AngleEnd", 255);
         _edgeSmoothness = new("EdgeSmoothness", 10);

@@ -39,7 +39,7 @@ out vec4 gl_FragColor;
 
 void main()
 {
-    float time = TIME * speed * 0.45;
+    float time = TIME * 0.45;
 
     vec2 uv = (isf_FragNormCoord - 0.5) * 2.0;
     if(RENDERSIZE.x < RENDERSIZE.y)
@@ -202,7 +202,8 @@ void main()
         _shader.SetUniform(_timeLocation, _time);
         _shader.SetUniform(_rendersizeLocation, new Vector2(width, height));
 
-        // The default 64 maps to 1.0. UpdateState uses the same divisor.
+        // The default 64 maps to 1.0. UpdateState uses the same divisor and applies it to TIME,
+        // so the shader's time does not multiply by it again.
         var normalizedSpeed = _speed.Value / 64.0f;  // Normalize from [0, 255] to [0, 3.98]
         _shader.SetUniform(_speedLocation, normalizedSpeed);
 

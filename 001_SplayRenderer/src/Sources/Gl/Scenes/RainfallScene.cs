@@ -83,7 +83,7 @@ public sealed class RainfallScene : BaseShaderScene, IStatefulScene, IPhaseLoopa
 
                                                         // Per-column random properties
                                                         float colRand = hash(colIndex);
-                                                        float colSpeed = 0.5 + colRand * 1.0;
+                                                        float colSpeed = 1.0 + floor(colRand * 2.0); // whole falls per unit of TIME, so phase loops meet
                                                         float colOffset = hash(colIndex + 100.0);
                                                         float colBrightness = 0.3 + hash(colIndex + 200.0) * 0.7;
 
@@ -106,7 +106,7 @@ public sealed class RainfallScene : BaseShaderScene, IStatefulScene, IPhaseLoopa
 
                                                         // Add a second streak layer with different timing for more fullness
                                                         float colRand2 = hash(colIndex + 500.0);
-                                                        float headY2 = 1.0 - fract(TIME * speed * (0.4 + colRand2 * 0.8) + hash(colIndex + 600.0));
+                                                        float headY2 = 1.0 - fract(TIME * speed * (1.0 + floor(colRand2 * 2.0)) + hash(colIndex + 600.0));
                                                         float dist2 = uv.y - headY2;
                                                         float trail2 = 0.0;
                                                         if (dist2 >= 0.0 && dist2 <= streakLength * 0.7) {

@@ -84,7 +84,7 @@ public sealed class RotatingSpokesScene : BaseShaderScene, IStatefulScene, IPhas
                                                   // Apply edge smoothness using smoothstep
                                                   float isSpoke;
                                                   if (edgeSmoothness > 0.0) {
-                                                      isSpoke = smoothstep(spokeWidth + edgeSmoothness, spokeWidth - edgeSmoothness, spokePattern);
+                                                      isSpoke = 1.0 - smoothstep(spokeWidth - edgeSmoothness, spokeWidth + edgeSmoothness, spokePattern);
                                                   } else {
                                                       isSpoke = step(spokePattern, spokeWidth);
                                                   }
@@ -169,9 +169,9 @@ public sealed class RotatingSpokesScene : BaseShaderScene, IStatefulScene, IPhas
         _shader.SetUniform(_rendersizeLocation, new Vector2(width, height));
 
         // Map spoke count from 0-1 to 3-50 spokes
-        float spokeCount = 3.0f + (_spokeCount.Value / 255f) * 47f;
-        // 3..50 and not rounded, so most values give a fractional count. Example: the default 20
-        // gives about 6.69.
+        float spokeCount = MathF.Round(3.0f + (_spokeCount.Value / 255f) * 47f);
+        // 3..50, rounded to whole spokes so the pattern has no seam. Example: the default 20
+        // gives 7.
         _shader.SetUniform(_spokeCountLocation, spokeCount);
 
         // Map spoke width from 0-1 to 0-1 (used directly as ratio)
@@ -229,9 +229,9 @@ public sealed class RotatingSpokesScene : BaseShaderScene, IStatefulScene, IPhas
     public void SetPhase(float phase, int cyclesPerLoop)
     {
         // Rotate by cyclesPerLoop spoke spacings per loop so the pattern repeats seamlessly
-        float spokeCount = 3.0f + (_spokeCount.Value / 255f) * 47f;
+        float spokeCount = MathF.Round(3.0f + (_spokeCount.Value / 255f) * 47f);
         // Must use the same spokeCount formula as Render. If the two differ, the per-cycle turn no
-        // longer equals one spoke spacing. Example: count 6.69 gives a spacing of about 0.939 rad.
+        // longer equals one spoke spacing. Example: count 7 gives a spacing of about 0.898 rad.
         _currentRotation = phase * cyclesPerLoop * (2f * MathF.PI / spokeCount);
     }
 }

@@ -18,8 +18,8 @@ public sealed class StarfieldWarpScene : BaseShaderScene, IStatefulScene
     private readonly OpenGlSceneParameter _brightness;
 
     /// <summary>
-    /// Accumulated scene time, already scaled by speed in UpdateState; the shader multiplies it by
-    /// speed again.
+    /// Accumulated scene time, already scaled by speed in UpdateState; the shader uses speed only
+    /// for the warp lines' brightness.
     /// </summary>
     private float _time;
 
@@ -74,7 +74,7 @@ void main()
         uv.y *= RENDERSIZE.y / RENDERSIZE.x;
     }
 
-    float t = TIME * speed;
+    float t = TIME;
     vec3 color = vec3(0.0);
 
     // Multiple star layers for depth

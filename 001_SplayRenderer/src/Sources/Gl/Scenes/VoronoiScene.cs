@@ -274,7 +274,7 @@ void main()
     // Lower c.x values = closer to border
     // edgeSmoothness controls the transition width
     float center = 0.055;
-    float halfWidth = edgeSmoothness * 0.5;
+    float halfWidth = max(edgeSmoothness * 0.5, 0.0001); // smoothstep needs edge0 < edge1
     vec3 col = mix(foregroundColor, backgroundColor, smoothstep(center - halfWidth, center + halfWidth, c.x));
 
     gl_FragColor = vec4(col, 1.0);

@@ -103,14 +103,14 @@ public sealed class WaveScene : BaseShaderScene, IStatefulScene, IPhaseLoopable
 		var maxFadeZone = Math.Max(fadeFront, fadeBack);
 		var halfBand = bandWidth * 0.5f;
 		// Default values: band 25 gives width ≈ 0.0535, and fades 50/100 give 0.098/0.196, so
-		// padding ≈ 0.027 + 0.098 = 0.125.
-		var padding = halfBand + maxFadeZone * 0.5f;
+		// padding ≈ 0.027 + 0.196 = 0.223.
+		var padding = halfBand + maxFadeZone;
 
 		// Wrapping range: band must start/end so ribbon is fully off-screen
 		// Range from (-padding) to (1 + padding) in normalized coords
 		var minPosition = -padding;
 		var maxPosition = 1f + padding;
-		// With that padding the sweep covers -0.125..1.125, a range of 1.25.
+		// With that padding the sweep covers -0.223..1.223, a range of 1.446.
 		var positionRange = maxPosition - minPosition;
 
 		// Calculate band position based on direction mode
