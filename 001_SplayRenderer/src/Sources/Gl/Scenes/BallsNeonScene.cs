@@ -119,8 +119,8 @@ void main() {
         private float _time;
 
         // Cached uniform locations
-        private int _tIMELocation;
-        private int _rENDERSIZELocation;
+        private int _timeLocation;
+        private int _rendersizeLocation;
         private int _complexityLocation;
         private int _forceLocation;
         private int _hueShiftLocation;
@@ -152,8 +152,8 @@ void main() {
         {
             ArgumentNullException.ThrowIfNull(_shader);
 
-            _tIMELocation = _shader.GetUniformLocation("TIME");
-            _rENDERSIZELocation = _shader.GetUniformLocation("RENDERSIZE");
+            _timeLocation = _shader.GetUniformLocation("TIME");
+            _rendersizeLocation = _shader.GetUniformLocation("RENDERSIZE");
             _complexityLocation = _shader.GetUniformLocation("complexity");
             _forceLocation = _shader.GetUniformLocation("force");
             _hueShiftLocation = _shader.GetUniformLocation("hueShift");
@@ -173,8 +173,8 @@ void main() {
 
             // RENDERSIZE is set directly here rather than through SetBaseUniforms, so the base
             // aspect-ratio uniform is never updated by this scene.
-            _shader.SetUniform(_tIMELocation, _time);
-            _shader.SetUniform(_rENDERSIZELocation, new Vector2(width, height));
+            _shader.SetUniform(_timeLocation, _time);
+            _shader.SetUniform(_rendersizeLocation, new Vector2(width, height));
 
             // Map parameters to ISF-style uniforms
             float complexityValue = _complexity.Value / 64f; // 0-3.984, the shader draws 2^complexityValue balls

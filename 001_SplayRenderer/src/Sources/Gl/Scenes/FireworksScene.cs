@@ -19,8 +19,8 @@ public sealed class FireworksScene : BaseShaderScene, IStatefulScene
     private readonly OpenGlSceneParameter _speed, _complexity, _intensity, _particleCount, _colorMode, _backgroundDarkness;
     private float _time;
 
-    private int _tIMELocation;
-    private int _rENDERSIZELocation;
+    private int _timeLocation;
+    private int _rendersizeLocation;
     private int _speedLocation;
     private int _complexityLocation;
     private int _intensityLocation;
@@ -181,8 +181,8 @@ void main()
     protected override void CacheUniformLocations()
     {
         ArgumentNullException.ThrowIfNull(_shader);
-        _tIMELocation = _shader.GetUniformLocation("TIME");
-        _rENDERSIZELocation = _shader.GetUniformLocation("RENDERSIZE");
+        _timeLocation = _shader.GetUniformLocation("TIME");
+        _rendersizeLocation = _shader.GetUniformLocation("RENDERSIZE");
         _speedLocation = _shader.GetUniformLocation("speed");
         _complexityLocation = _shader.GetUniformLocation("complexity");
         _intensityLocation = _shader.GetUniformLocation("intensity");
@@ -198,8 +198,8 @@ void main()
 
         BeginRender();
 
-        _shader.SetUniform(_tIMELocation, _time);
-        _shader.SetUniform(_rENDERSIZELocation, new Vector2(width, height));
+        _shader.SetUniform(_timeLocation, _time);
+        _shader.SetUniform(_rendersizeLocation, new Vector2(width, height));
 
         // 64 is normal speed; the shader uses half of TIME*speed as burst time, so at speed 1.0
         // each burst runs about two seconds.

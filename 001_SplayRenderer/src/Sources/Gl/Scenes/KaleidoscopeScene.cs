@@ -18,8 +18,8 @@ public sealed class KaleidoscopeScene : BaseShaderScene, IStatefulScene
     private readonly OpenGlSceneParameter _complexity, _force, _speed;
     private float _time;
 
-    private int _tIMELocation;
-    private int _rENDERSIZELocation;
+    private int _timeLocation;
+    private int _rendersizeLocation;
     private int _speedLocation;
     private int _complexityLocation;
     private int _forceLocation;
@@ -154,8 +154,8 @@ void main()
     protected override void CacheUniformLocations()
     {
         ArgumentNullException.ThrowIfNull(_shader);
-        _tIMELocation = _shader.GetUniformLocation("TIME");
-        _rENDERSIZELocation = _shader.GetUniformLocation("RENDERSIZE");
+        _timeLocation = _shader.GetUniformLocation("TIME");
+        _rendersizeLocation = _shader.GetUniformLocation("RENDERSIZE");
         _speedLocation = _shader.GetUniformLocation("speed");
         _complexityLocation = _shader.GetUniformLocation("complexity");
         _forceLocation = _shader.GetUniformLocation("force");
@@ -168,8 +168,8 @@ void main()
 
         BeginRender();
 
-        _shader.SetUniform(_tIMELocation, _time);
-        _shader.SetUniform(_rENDERSIZELocation, new Vector2(width, height));
+        _shader.SetUniform(_timeLocation, _time);
+        _shader.SetUniform(_rendersizeLocation, new Vector2(width, height));
 
         // 64 is normal speed; the shader further scales TIME*speed by 0.6.
         float speedValue = _speed.Value / 64.0f;

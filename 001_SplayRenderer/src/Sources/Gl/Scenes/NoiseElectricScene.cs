@@ -26,8 +26,8 @@ namespace Splay.Renderer.Sources.Gl.Scenes
 
         private uint _noiseTexture;
 
-        private int _tIMELocation;
-        private int _rENDERSIZELocation;
+        private int _timeLocation;
+        private int _rendersizeLocation;
         private int _iChannel0Location;
         private int _speedLocation;
         private int _intensityLocation;
@@ -179,8 +179,8 @@ void main()
 
         protected override void CacheUniformLocations()
         {
-            _tIMELocation = _shader.GetUniformLocation("TIME");
-            _rENDERSIZELocation = _shader.GetUniformLocation("RENDERSIZE");
+            _timeLocation = _shader.GetUniformLocation("TIME");
+            _rendersizeLocation = _shader.GetUniformLocation("RENDERSIZE");
             _iChannel0Location = _shader.GetUniformLocation("iChannel0");
             _speedLocation = _shader.GetUniformLocation("speed");
             _intensityLocation = _shader.GetUniformLocation("intensity");
@@ -222,8 +222,8 @@ void main()
             gl.BindTexture(TextureTarget.Texture2D, _noiseTexture);
             _shader.SetUniform(_iChannel0Location, 0);
 
-            _shader.SetUniform(_tIMELocation, _time);
-            _shader.SetUniform(_rENDERSIZELocation, new Vector2(width, height));
+            _shader.SetUniform(_timeLocation, _time);
+            _shader.SetUniform(_rendersizeLocation, new Vector2(width, height));
 
             // At most 1/16; the shader multiplies TIME by this value, so speed also scales motion
             // alongside UpdateState.

@@ -28,8 +28,8 @@ namespace Splay.Renderer.Sources.Gl.Scenes
 
         private uint _noiseTexture;
 
-        private int _tIMELocation;
-        private int _rENDERSIZELocation;
+        private int _timeLocation;
+        private int _rendersizeLocation;
         private int _iChannel0Location;
         private int _speedLocation;
         private int _complexityLocation;
@@ -199,8 +199,8 @@ void main()
 
         protected override void CacheUniformLocations()
         {
-            _tIMELocation = _shader.GetUniformLocation("TIME");
-            _rENDERSIZELocation = _shader.GetUniformLocation("RENDERSIZE");
+            _timeLocation = _shader.GetUniformLocation("TIME");
+            _rendersizeLocation = _shader.GetUniformLocation("RENDERSIZE");
             _iChannel0Location = _shader.GetUniformLocation("iChannel0");
             _speedLocation = _shader.GetUniformLocation("speed");
             _complexityLocation = _shader.GetUniformLocation("complexity");
@@ -240,8 +240,8 @@ void main()
             gl.BindTexture(TextureTarget.Texture2D, _noiseTexture);
             _shader.SetUniform(_iChannel0Location, 0);
 
-            _shader.SetUniform(_tIMELocation, _time);
-            _shader.SetUniform(_rENDERSIZELocation, new Vector2(width, height));
+            _shader.SetUniform(_timeLocation, _time);
+            _shader.SetUniform(_rendersizeLocation, new Vector2(width, height));
 
             // Same scale as UpdateState; the shader multiplies in a further 0.1, and the default
             // 70 gives about 1.09.

@@ -99,8 +99,8 @@ void main()
     private float _time;
 
     //! cache uniforms
-    private int _tIMELocation;
-    private int _rENDERSIZELocation;
+    private int _timeLocation;
+    private int _rendersizeLocation;
     private int _speedLocation;
     private int _particleCountLocation;
     private int _intensityLocation;
@@ -229,8 +229,8 @@ void main()
 
         // Each name must match a uniform in the shader source. A location that is missing or
         // optimised out is skipped rather than raising an error.
-        _tIMELocation               = _shader.GetUniformLocation("TIME");
-        _rENDERSIZELocation         = _shader.GetUniformLocation("RENDERSIZE");
+        _timeLocation               = _shader.GetUniformLocation("TIME");
+        _rendersizeLocation         = _shader.GetUniformLocation("RENDERSIZE");
         _speedLocation              = _shader.GetUniformLocation("speed");
         _particleCountLocation      = _shader.GetUniformLocation("particleCount");
         _intensityLocation          = _shader.GetUniformLocation("intensity");
@@ -250,8 +250,8 @@ void main()
 
         BeginRender();
 
-        _shader.SetUniform(_tIMELocation, _time);
-        _shader.SetUniform(_rENDERSIZELocation, new Vector2(width, height));
+        _shader.SetUniform(_timeLocation, _time);
+        _shader.SetUniform(_rendersizeLocation, new Vector2(width, height));
 
         // The same divisor is used in UpdateState, which applies speed to the accumulated time;
         // the shader's time does not multiply by it again.

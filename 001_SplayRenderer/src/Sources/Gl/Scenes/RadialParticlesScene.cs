@@ -100,8 +100,8 @@ public sealed class RadialParticlesScene : BaseShaderScene, IStatefulScene
 
     private float _time = 0f;
 
-    private int _tIMELocation;
-    private int _rENDERSIZELocation;
+    private int _timeLocation;
+    private int _rendersizeLocation;
     private int _speedLocation;
     private int _complexityLocation;
     private int _forceLocation;
@@ -157,8 +157,8 @@ public sealed class RadialParticlesScene : BaseShaderScene, IStatefulScene
     protected override void CacheUniformLocations()
     {
         ArgumentNullException.ThrowIfNull(_shader);
-        _tIMELocation = _shader.GetUniformLocation("TIME");
-        _rENDERSIZELocation = _shader.GetUniformLocation("RENDERSIZE");
+        _timeLocation = _shader.GetUniformLocation("TIME");
+        _rendersizeLocation = _shader.GetUniformLocation("RENDERSIZE");
         _speedLocation = _shader.GetUniformLocation("speed");
         _complexityLocation = _shader.GetUniformLocation("complexity");
         _forceLocation = _shader.GetUniformLocation("force");
@@ -176,8 +176,8 @@ public sealed class RadialParticlesScene : BaseShaderScene, IStatefulScene
         // TIME already includes speed, and the shader multiplies by speed again. The apparent
         // motion therefore grows with the square of the speed setting, for example 4× speed gives
         // about 16× motion.
-        _shader.SetUniform(_tIMELocation, _time);
-        _shader.SetUniform(_rENDERSIZELocation, new Vector2(width, height));
+        _shader.SetUniform(_timeLocation, _time);
+        _shader.SetUniform(_rendersizeLocation, new Vector2(width, height));
 
         // Map parameters to shader ranges
         float speedValue = _speed.Value / 64f; // 0-4 range

@@ -50,7 +50,7 @@ public sealed class RainbowLinearScene : BaseShaderScene, IStatefulScene, IPhase
     private readonly OpenGlSceneParameter _zoom;
 
     private float _offset;
-    private int _rENDERSIZELocation;
+    private int _rendersizeLocation;
     private int _directionLocation;
     private int _offsetLocation;
     private int _gradientSmoothLocation;
@@ -218,7 +218,7 @@ void main() {
     {
         // The base _shader is used here without a null check, unlike the other scenes, so this
         // must run only after the shader exists.
-        _rENDERSIZELocation = _shader.GetUniformLocation("RENDERSIZE");
+        _rendersizeLocation = _shader.GetUniformLocation("RENDERSIZE");
         _directionLocation = _shader.GetUniformLocation("direction");
         _offsetLocation = _shader.GetUniformLocation("offset");
         _gradientSmoothLocation = _shader.GetUniformLocation("gradientSmooth");
@@ -231,7 +231,7 @@ void main() {
         // program.
         BeginRender();
 
-        _shader.SetUniform(_rENDERSIZELocation, new Vector2(width, height));
+        _shader.SetUniform(_rendersizeLocation, new Vector2(width, height));
 
         // Set 8 colors
         for (int i = 0; i < 8; i++)

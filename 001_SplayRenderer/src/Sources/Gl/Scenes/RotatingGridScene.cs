@@ -26,7 +26,7 @@ public sealed class RotatingGridScene : BaseShaderScene, IStatefulScene, IPhaseL
     /// Radians passed straight to rotationAngle. ElapsedTime also reads and writes this field.
     /// </summary>
     private float _currentRotation;
-    private int _rENDERSIZELocation;
+    private int _rendersizeLocation;
     private int _rotationAngleLocation;
     private int _lineThicknessLocation;
     private int _zoomLocation;
@@ -160,7 +160,7 @@ public sealed class RotatingGridScene : BaseShaderScene, IStatefulScene, IPhaseL
     /// </summary>
     protected override void CacheUniformLocations()
     {
-        _rENDERSIZELocation = _shader.GetUniformLocation("RENDERSIZE");
+        _rendersizeLocation = _shader.GetUniformLocation("RENDERSIZE");
         _rotationAngleLocation = _shader.GetUniformLocation("rotationAngle");
         _lineThicknessLocation = _shader.GetUniformLocation("lineThickness");
         _zoomLocation = _shader.GetUniformLocation("zoom");
@@ -175,7 +175,7 @@ public sealed class RotatingGridScene : BaseShaderScene, IStatefulScene, IPhaseL
         // BeginRender comes before SetUniform, so the values go to this program.
         BeginRender();
 
-        _shader.SetUniform(_rENDERSIZELocation, new Vector2(width, height));
+        _shader.SetUniform(_rendersizeLocation, new Vector2(width, height));
         _shader.SetUniform(_rotationAngleLocation, _currentRotation);
         
         // Map line thickness from 0-1 to reasonable range (0-0.5)

@@ -55,8 +55,8 @@ public sealed class TunnelDiscoScene : BaseShaderScene, IStatefulScene
 
 	protected override void CacheUniformLocations()
 	{
-		_tIMELocation = _shader.GetUniformLocation("TIME");
-		_rENDERSIZELocation = _shader.GetUniformLocation("RENDERSIZE");
+		_timeLocation = _shader.GetUniformLocation("TIME");
+		_rendersizeLocation = _shader.GetUniformLocation("RENDERSIZE");
 		_speedLocation = _shader.GetUniformLocation("speed");
 		_intensityLocation = _shader.GetUniformLocation("intensity");
 		_complexityLocation = _shader.GetUniformLocation("complexity");
@@ -69,8 +69,8 @@ public sealed class TunnelDiscoScene : BaseShaderScene, IStatefulScene
 	public override void Render(IGLContext gl, int width, int height)
 	{
 		BeginRender();
-		_shader.SetUniform(_tIMELocation, _time);
-		_shader.SetUniform(_rENDERSIZELocation, new Vector2(width, height));
+		_shader.SetUniform(_timeLocation, _time);
+		_shader.SetUniform(_rendersizeLocation, new Vector2(width, height));
 
 		float speed = _speed.Value / 64f;
 		_shader.SetUniform(_speedLocation, speed);
@@ -129,8 +129,8 @@ public sealed class TunnelDiscoScene : BaseShaderScene, IStatefulScene
 
 	private float _time;
 
-	private int _tIMELocation;
-	private int _rENDERSIZELocation;
+	private int _timeLocation;
+	private int _rendersizeLocation;
 	private int _speedLocation;
 	private int _intensityLocation;
 	private int _complexityLocation;

@@ -68,7 +68,7 @@ public sealed class VoronoiScene : BaseShaderScene, IStatefulScene
 
 	protected override void CacheUniformLocations()
 	{
-		_tIMELocation = _shader.GetUniformLocation("TIME");
+		_timeLocation = _shader.GetUniformLocation("TIME");
 		_speedLocation = _shader.GetUniformLocation("speed");
 		_thicknessLocation = _shader.GetUniformLocation("thickness");
 		_zoomLocation = _shader.GetUniformLocation("zoom");
@@ -112,7 +112,7 @@ public sealed class VoronoiScene : BaseShaderScene, IStatefulScene
 	{
 		BeginRender();
 		SetBaseUniforms(width, height);
-		_shader.SetUniform(_tIMELocation, _time);
+		_shader.SetUniform(_timeLocation, _time);
 
 		var speed = _speed.Value / 64f;
 		_shader.SetUniform(_speedLocation, speed);
@@ -177,7 +177,7 @@ public sealed class VoronoiScene : BaseShaderScene, IStatefulScene
 
 	private float _time;
 
-	private int _tIMELocation;
+	private int _timeLocation;
 	private int _speedLocation;
 	private int _thicknessLocation;
 	private int _zoomLocation;
