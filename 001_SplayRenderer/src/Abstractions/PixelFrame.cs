@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Splay.Renderer.Models;
+using Splay.Renderer.Utils;
 
 namespace Splay.Renderer.Abstractions;
 
@@ -53,10 +54,10 @@ public readonly ref struct PixelFrame
         // An unknown format throws here, before any byte is read.
         var bytesPerPixel = Format switch
         {
-            PixelFormat.RGBA => 4,
-            PixelFormat.BGRA => 4,
-            PixelFormat.RGB => 3,
-            PixelFormat.BGR => 3,
+            PixelFormat.RGBA => RendererConstants.BytesPerPixelRgba,
+            PixelFormat.BGRA => RendererConstants.BytesPerPixelRgba,
+            PixelFormat.RGB => RendererConstants.BytesPerPixelRgb,
+            PixelFormat.BGR => RendererConstants.BytesPerPixelRgb,
             _ => throw new InvalidOperationException($"Unsupported pixel format: {Format}")
         };
 
@@ -85,10 +86,10 @@ public readonly ref struct PixelFrame
         {
             var bytesPerPixel = Format switch
             {
-                PixelFormat.RGBA => 4,
-                PixelFormat.BGRA => 4,
-                PixelFormat.RGB => 3,
-                PixelFormat.BGR => 3,
+                PixelFormat.RGBA => RendererConstants.BytesPerPixelRgba,
+                PixelFormat.BGRA => RendererConstants.BytesPerPixelRgba,
+                PixelFormat.RGB => RendererConstants.BytesPerPixelRgb,
+                PixelFormat.BGR => RendererConstants.BytesPerPixelRgb,
                 _ => throw new InvalidOperationException($"Unsupported pixel format: {Format}")
             };
             // Example: 1920x1080 RGB gives 6,220,800 bytes.

@@ -21,7 +21,7 @@ public sealed class CanvasRenderState
     public uint ColorTexture { get; internal set; }
     internal uint DepthRenderbuffer { get; set; }
     
-    public Splay.Renderer.Abstractions.IContentSource? Source { get; set; }
+    public IContentSource? Source { get; set; }
     public RenderConfiguration Configuration { get; set; } = new();
 
     // スレッドセーフな出力リスト
@@ -255,15 +255,15 @@ public sealed class CanvasRenderState
         int maxHeight = activeOutputs.Max(o => o.RequestedHeight);
         
         // 最小解像度を確保
-        maxWidth = Math.Max(maxWidth, 320);
-        maxHeight = Math.Max(maxHeight, 180);
+        maxWidth = Math.Max(maxWidth, RenderConfiguration.MinWidth);
+        maxHeight = Math.Max(maxHeight, RenderConfiguration.MinHeight);
         
         // 上限をクランプ（4K以下）
-        maxWidth = Math.Clamp(maxWidth, 320, 3840);
-        maxHeight = Math.Clamp(maxHeight, 180, 2160);
+        maxWidth = Math.Clamp(maxWidth, RenderConfiguration.MinWidth, RenderConfiguration.MaxWidth);
+        maxHeight = Math.Clamp(maxHeight, RenderConfiguration.MinHeight, RenderConfiguration.MaxHeight);
         
         // 現在の解像度と同じなら変更不要
-        if (maxWidth == this.Configuration.Width && maxHeight == this.Configuration.Height)
+        if (maxWidth == Configuration.Width && maxHeight == Configuration.Height)
             return null;
         
         return (maxWidth, maxHeight);

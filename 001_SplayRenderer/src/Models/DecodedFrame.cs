@@ -1,6 +1,7 @@
 // DecodedFrame.cs — Wrapper around decoder output for the upload pipeline.
 
 using System;
+using Splay.Renderer.Utils;
 
 namespace Splay.Renderer.Models;
 
@@ -44,11 +45,11 @@ public sealed class DecodedFrame : IDisposable
     /// <summary>Total byte count based on dimensions and format.</summary>
     public int TotalBytes => Format switch
     {
-        Models.PixelFormat.RGBA => Width * Height * 4,
-        Models.PixelFormat.BGRA => Width * Height * 4,
-        Models.PixelFormat.RGB => Width * Height * 3,
-        Models.PixelFormat.BGR => Width * Height * 3,
-        _ => Width * Height * 4  // Default to RGBA
+        PixelFormat.RGBA => Width * Height * RendererConstants.BytesPerPixelRgba,
+        PixelFormat.BGRA => Width * Height * RendererConstants.BytesPerPixelRgba,
+        PixelFormat.RGB => Width * Height * RendererConstants.BytesPerPixelRgb,
+        PixelFormat.BGR => Width * Height * RendererConstants.BytesPerPixelRgb,
+        _ => Width * Height * RendererConstants.BytesPerPixelRgba  // Default to RGBA
     };
 
     /// <summary>Create a DecodedFrame from a PixelFrame with presentation time.</summary>

@@ -129,8 +129,8 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
         gl.BindTexture(Silk.NET.OpenGL.TextureTarget.Texture2D, _samplingTexture);
         // A null data pointer allocates storage for the texture without uploading anything.
         gl.TexImage2D(Silk.NET.OpenGL.TextureTarget.Texture2D, 0,
-            (int)Silk.NET.OpenGL.InternalFormat.Rgba8, (uint)SamplingWidth,
-            (uint)SamplingHeight, 0, Silk.NET.OpenGL.PixelFormat.Rgba,
+            (int)Silk.NET.OpenGL.InternalFormat.Rgba8, SamplingWidth,
+            SamplingHeight, 0, Silk.NET.OpenGL.PixelFormat.Rgba,
             Silk.NET.OpenGL.PixelType.UnsignedByte, null);
         gl.TexParameter(Silk.NET.OpenGL.TextureTarget.Texture2D,
             Silk.NET.OpenGL.TextureParameterName.TextureMinFilter,
@@ -259,7 +259,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
             gl.BindBuffer(Silk.NET.OpenGL.BufferTargetARB.PixelPackBuffer, bufferToMap);
             // With a pack buffer bound, the null pointer means offset 0 into it, and the call can
             // return before the transfer finishes.
-            gl.ReadPixels(0, 0, (uint)SamplingWidth, (uint)SamplingHeight,
+            gl.ReadPixels(0, 0, SamplingWidth, SamplingHeight,
                 Silk.NET.OpenGL.PixelFormat.Rgba, Silk.NET.OpenGL.PixelType.UnsignedByte, null);
 
             // Map + read from previous buffer (async, data already moved by GPU)
@@ -297,7 +297,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
             {
                 // The synchronous path: ReadPixels writes straight into the pinned managed array
                 // and waits for the GPU.
-                gl.ReadPixels(0, 0, (uint)SamplingWidth, (uint)SamplingHeight,
+                gl.ReadPixels(0, 0, SamplingWidth, SamplingHeight,
                     Silk.NET.OpenGL.PixelFormat.Rgba, Silk.NET.OpenGL.PixelType.UnsignedByte, ptr);
             }
             // FBO has row 0 at bottom (GL convention), so isGlCoordinates=true

@@ -118,14 +118,14 @@ public static class PixelFormatUtils
                 // Target layout:   [B][G][R][A][B][G][R][A]...
                 // Indices are relative to each 128-bit lane
                 var shuffleMask = Vector256.Create(
-                    (byte)2, (byte)1, (byte)0, (byte)3,  // First 128-bit lane
-                    (byte)6, (byte)5, (byte)4, (byte)7,
-                    (byte)10, (byte)9, (byte)8, (byte)11,
-                    (byte)14, (byte)13, (byte)12, (byte)15,
-                    (byte)2, (byte)1, (byte)0, (byte)3,  // Second 128-bit lane
-                    (byte)6, (byte)5, (byte)4, (byte)7,
-                    (byte)10, (byte)9, (byte)8, (byte)11,
-                    (byte)14, (byte)13, (byte)12, (byte)15);
+                    (byte)2, 1, 0, 3,  // First 128-bit lane
+                    6, 5, 4, 7,
+                    10, 9, 8, 11,
+                    14, 13, 12, 15,
+                    2, 1, 0, 3,  // Second 128-bit lane
+                    6, 5, 4, 7,
+                    10, 9, 8, 11,
+                    14, 13, 12, 15);
 
                 // Process 32 bytes (8 pixels) per iteration
                 for (; i <= length - 32; i += 32)
@@ -142,10 +142,10 @@ public static class PixelFormatUtils
             {
                 // Shuffle mask to swap R and B channels: RGBA → BGRA
                 var shuffleMask = Vector128.Create(
-                    (byte)2, (byte)1, (byte)0, (byte)3,     // First pixel
-                    (byte)6, (byte)5, (byte)4, (byte)7,     // Second pixel
-                    (byte)10, (byte)9, (byte)8, (byte)11,   // Third pixel
-                    (byte)14, (byte)13, (byte)12, (byte)15); // Fourth pixel
+                    (byte)2, 1, 0, 3,     // First pixel
+                    6, 5, 4, 7,     // Second pixel
+                    10, 9, 8, 11,   // Third pixel
+                    14, 13, 12, 15); // Fourth pixel
 
                 // Process 16 bytes (4 pixels) per iteration
                 for (; i <= length - 16; i += 16)

@@ -3,6 +3,7 @@ using StbImageSharp;
 using Splay.Renderer.Abstractions;
 using Splay.Renderer.Models;
 using System.Buffers;
+using Splay.Renderer.Utils;
 
 namespace Splay.Renderer.Sources.Pixel;
 
@@ -71,7 +72,7 @@ public sealed class ImageSource : IPixelContentSource
         Format = PixelFormat.RGBA;
 
         // Rent buffer from pool and copy image data
-        int requiredSize = Width * Height * 4;
+        int requiredSize = Width * Height * RendererConstants.BytesPerPixelRgba;
         // ArrayPool may hand back a larger array than requested, so readers must slice to
         // Width*Height*4 rather than use the array length.
         _pixelBuffer = _bufferPool.Rent(requiredSize);
@@ -105,7 +106,7 @@ public sealed class ImageSource : IPixelContentSource
 
         // Slicing is required because the rented array can be longer than the image; for a 100x50
         // image the span is 20,000 bytes.
-        int requiredSize = Width * Height * 4;
+        int requiredSize = Width * Height * RendererConstants.BytesPerPixelRgba;
         return new PixelFrame
         {
             Pixels = new ReadOnlySpan<byte>(_pixelBuffer, 0, requiredSize),
