@@ -108,7 +108,7 @@ public sealed class CompositionSource : IGlContentSource, ITimeTrackingContentSo
         if (_playing)
         {
             _elapsedTime += deltaTime;
-            var duration = (double)_definition.Duration;
+            var duration = _definition.Duration;
             if (_elapsedTime >= duration)
             {
                 if (_definition.Loop)

@@ -1,5 +1,4 @@
 using FFmpeg.AutoGen;
-using System.Diagnostics;
 using System.Buffers;
 using Splay.Renderer.Models;
 using Splay.Renderer.Utils;
@@ -131,7 +130,7 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
         try
         {
             AVHWDeviceType deviceType = AVHWDeviceType.AV_HWDEVICE_TYPE_NONE;
-            if (Splay.Renderer.Utils.PlatformDetection.IsWindows)
+            if (PlatformDetection.IsWindows)
             {
                 deviceType = ffmpeg.av_hwdevice_find_type_by_name("d3d11va");
                 if (deviceType == AVHWDeviceType.AV_HWDEVICE_TYPE_NONE)
@@ -270,22 +269,14 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
             }
             // Decode frames until we get one at or after requested time
             bool frameDecoded = false;
-            long totalStart = Stopwatch.GetTimestamp();
-            double readTime = 0;
-            double sendTime = 0;
-            double receiveTime = 0;
-            int readCount = 0;
             while (!frameDecoded)
             {
-                readCount++;
                 if (_disposed)
                 {
                     break;
                 }
-                long readStart = Stopwatch.GetTimestamp();
                 // av_read_frame: (AVFormatContext* s, AVPacket* pkt) -> int
                 int ret = ffmpeg.av_read_frame(_formatContext, _packet);
-                readTime += (Stopwatch.GetTimestamp() - readStart) * 1000.0 / Stopwatch.Frequency;
                 if (ret < 0)
                 {
                     // End of stream
@@ -301,7 +292,6 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
                     ffmpeg.av_packet_unref(_packet);
                     break;
                 }
-                long sendStart = Stopwatch.GetTimestamp();
                 // avcodec_send_packet: (AVCodecContext* avctx, AVPacket* avpkt) -> int
                 ret = ffmpeg.avcodec_send_packet(_codecContext, _packet);
                 // EAGAIN means a decoded frame waits to be received first: the packet is kept and
@@ -314,12 +304,10 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
                     // Error sending packet, try next
                     continue;
                 }
-                sendTime += (Stopwatch.GetTimestamp() - sendStart) * 1000.0 / Stopwatch.Frequency;
                 if (_disposed)
                 {
                     break;
                 }
-                long receiveStart = Stopwatch.GetTimestamp();
                 // avcodec_receive_frame: (AVCodecContext* avctx, AVFrame* frame) -> int
                 ret = ffmpeg.avcodec_receive_frame(_codecContext, _frame);
                 if (decoderFull)
@@ -327,7 +315,6 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
                     ffmpeg.avcodec_send_packet(_codecContext, _packet);
                     ffmpeg.av_packet_unref(_packet);
                 }
-                receiveTime += (Stopwatch.GetTimestamp() - receiveStart) * 1000.0 / Stopwatch.Frequency;
                 if (ret == 0)
                 {
                     if (_disposed)
@@ -336,9 +323,7 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
                         break;
                     }
                     // Convert to RGBA
-                    long convertStart = Stopwatch.GetTimestamp();
                     ConvertFrameToRgba();
-                    _ = (Stopwatch.GetTimestamp() - convertStart) * 1000.0 / Stopwatch.Frequency;
                     ffmpeg.av_frame_unref(_frame);
                     _lastDecodedTime = timeSeconds;
                     frameDecoded = true;
@@ -412,9 +397,7 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
         {
             // Transfer from hardware to software
             // av_hwframe_transfer_data: (AVFrame* dst, AVFrame* src, int flags) -> int
-            long transferStart = Stopwatch.GetTimestamp();
             int transferResult = ffmpeg.av_hwframe_transfer_data(_frameSw, _frame, 0);
-            _ = (Stopwatch.GetTimestamp() - transferStart) * 1000.0 / Stopwatch.Frequency;
             if (transferResult < 0)
             {
                 // Transfer failed
@@ -453,8 +436,7 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
             _swsContextInitialized = true;
         }
         // Validate frame data before conversion
-        AVFrame* localSrcFrame = srcFrame;
-        if (localSrcFrame->data[0] == null)
+        if (srcFrame->data[0] == null)
         {
             if (isHwFrame)
             {
@@ -469,17 +451,15 @@ public sealed unsafe partial class FFmpegDecoder : IVideoDecoder
             byte*[] dstData = { destPtr, null, null, null };
             int[] dstLinesize = { _outputWidth * 4, 0, 0, 0 };
             // sws_scale: (SwsContext* c, byte** srcSlice, int srcStride, int srcSliceY, int srcSliceH, byte** dst, int* dstStride) -> int
-            long scaleStart = Stopwatch.GetTimestamp();
             ffmpeg.sws_scale(
                 _swsContext,
-                localSrcFrame->data,
-                localSrcFrame->linesize,
+                srcFrame->data,
+                srcFrame->linesize,
                 0,
-                localSrcFrame->height,
+                srcFrame->height,
                 dstData,
                 dstLinesize
             );
-            _ = (Stopwatch.GetTimestamp() - scaleStart) * 1000.0 / Stopwatch.Frequency;
         }
         if (isHwFrame)
         {
@@ -537,10 +517,10 @@ internal static class FFmpegBinariesHelper
             return;
         }
         string runtimeIdentifier = GetRuntimeIdentifier();
-        string benchmarkDir = AppDomain.CurrentDomain.BaseDirectory;
+        string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
         // Native libraries are loaded from runtimes/<rid>/native under the application base
         // directory.
-        string ffmpegPath = Path.Combine(benchmarkDir, "runtimes", runtimeIdentifier, "native");
+        string ffmpegPath = Path.Combine(baseDirectory, "runtimes", runtimeIdentifier, "native");
         ffmpeg.RootPath = ffmpegPath;
         FFmpeg.AutoGen.DynamicallyLoadedBindings.Initialize();
         _registered = true;
