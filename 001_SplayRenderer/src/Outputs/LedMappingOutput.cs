@@ -38,7 +38,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
     /// Captured on the first ConsumeGlFbo call. Dispose deletes the GL objects only if this was
     /// set.
     /// </summary>
-    private Splay.Renderer.Abstractions.IGLContext? _gl;
+    private IGLContext? _gl;
 
     /// <summary>
     /// Pooled buffer for OpenGL FBO readback (RGBA 320x180).
@@ -64,18 +64,18 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
     /// <summary>
     /// LED point positions to sample against.
     /// </summary>
-    private Splay.Renderer.Models.LedPoint[] _ledPoints = Array.Empty<Splay.Renderer.Models.LedPoint>();
+    private LedPoint[] _ledPoints = Array.Empty<LedPoint>();
     private readonly object _ledPointsLock = new();
 
     /// <summary>
     /// Tracks LED points that were sampled in the previous frame to enable transition zeroing.
     /// </summary>
-    private readonly HashSet<Splay.Renderer.Models.LedPoint> _previouslySampledLeds = new();
+    private readonly HashSet<LedPoint> _previouslySampledLeds = new();
 
     /// <summary>
     /// Tracks LED points sampled during the current frame (reused to avoid allocation).
     /// </summary>
-    private readonly HashSet<Splay.Renderer.Models.LedPoint> _sampledThisFrame = new(256);
+    private readonly HashSet<LedPoint> _sampledThisFrame = new(256);
 
     /// <summary>
     /// Counters for debugging.
@@ -91,7 +91,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
     public bool IsActive { get; set; } = true;
 
     /// <inheritdoc />
-    public Splay.Renderer.Models.OutputType Type => Splay.Renderer.Models.OutputType.LedMapping;
+    public OutputType Type => OutputType.LedMapping;
 
     /// <inheritdoc />
     public bool IsVisible => false; // LED mapping doesn't show a visible window
@@ -118,7 +118,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
     /// <summary>
     /// Sets up the sampling FBO and PBOs.
     /// </summary>
-    private unsafe void InitializeSamplingFbo(Splay.Renderer.Abstractions.IGLContext gl)
+    private unsafe void InitializeSamplingFbo(IGLContext gl)
     {
         // Created lazily from ConsumeGlFbo, where a GL context is supplied, rather than in
         // Initialize.
@@ -160,7 +160,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
     /// <summary>
     /// Initializes PBO double-buffers for async GPU→CPU readback.
     /// </summary>
-    private unsafe void InitializePbos(Splay.Renderer.Abstractions.IGLContext gl, int bufferSize)
+    private unsafe void InitializePbos(IGLContext gl, int bufferSize)
     {
         // Locals are used because the address of a class field cannot be taken without pinning.
         uint pboA = 0, pboB = 0;
@@ -188,7 +188,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
     }
 
     /// <inheritdoc />
-    public unsafe void ConsumeGlFbo(Splay.Renderer.Abstractions.IGLContext gl, uint fboHandle, int width, int height)
+    public unsafe void ConsumeGlFbo(IGLContext gl, uint fboHandle, int width, int height)
     {
         ArgumentNullException.ThrowIfNull(gl);
 
@@ -209,7 +209,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
         }
 
         // Snapshot the LED points reference so resizes don't alter it mid-frame
-        Splay.Renderer.Models.LedPoint[] activePoints;
+        LedPoint[] activePoints;
         // The lock only guards reading the reference; sampling then works on the snapshot without
         // holding it.
         lock (_ledPointsLock)
@@ -315,7 +315,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
     public void ConsumePixels(PixelFrame frame)
     {
         // Snapshot the LED points reference so resizes don't alter it mid-frame
-        Splay.Renderer.Models.LedPoint[] activePoints;
+        LedPoint[] activePoints;
         lock (_ledPointsLock)
         {
             activePoints = _ledPoints;
@@ -378,7 +378,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
     private void SampleLedPointsFromBuffer(ReadOnlySpan<byte> pixels, int width, int height, bool isGlCoordinates)
     {
         // Snapshot the LED points reference so resizes don't alter it mid-frame
-        Splay.Renderer.Models.LedPoint[] activePoints;
+        LedPoint[] activePoints;
         lock (_ledPointsLock)
         {
             activePoints = _ledPoints;
@@ -446,7 +446,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
     /// LedPoint does not override equality, so both sets compare by reference. An LED replaced by a
     /// new object with the same Id counts as a different LED.
     /// </summary>
-    private void ZeroOutTransitionedLeds(HashSet<Splay.Renderer.Models.LedPoint> sampledThisFrame)
+    private void ZeroOutTransitionedLeds(HashSet<LedPoint> sampledThisFrame)
     {
         // Zero out LEDs that were in _previouslySampledLeds but not in current sample set,
         // so LEDs that are no longer sampled go black instead of keeping stale colors.
@@ -475,7 +475,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
     /// Updates the snapshot of LED point positions to sample against.
     /// </summary>
     /// <param name="points">New LED point array. Takes effect on the next frame.</param>
-    public void UpdateLedPoints(Splay.Renderer.Models.LedPoint[] points)
+    public void UpdateLedPoints(LedPoint[] points)
     {
         ArgumentNullException.ThrowIfNull(points);
 
@@ -508,7 +508,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
     /// Gets a snapshot of the current tracked LED points.
     /// </summary>
     /// <returns>A copy of the current LED point array with sampled color values.</returns>
-    public Splay.Renderer.Models.LedPoint[] GetLedPoints()
+    public LedPoint[] GetLedPoints()
     {
         lock (_ledPointsLock)
         {
@@ -524,7 +524,7 @@ public sealed class LedMappingOutput : IOutputTarget, ILedPointProvider, IDispos
     /// Callers should only read from the array, never modify it.
     /// </summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
-    public Splay.Renderer.Models.LedPoint[] GetLedPointsDirect()
+    public LedPoint[] GetLedPointsDirect()
     {
         // Return the array field directly — no lock needed since we're reading a stable snapshot.
         // UpdateLedPoints() replaces the field with a new array (never modifies existing), so the
