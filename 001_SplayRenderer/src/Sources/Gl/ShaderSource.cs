@@ -128,15 +128,15 @@ public sealed class ShaderSource : IGlContentSource
             throw new InvalidOperationException("ShaderSource must be initialized before rendering");
 
         // Bind target FBO
-        gl.BindFramebuffer(Silk.NET.OpenGL.FramebufferTarget.Framebuffer, fboHandle);
+        gl.BindFramebuffer(FramebufferTarget.Framebuffer, fboHandle);
         // The viewport must match the target size or the quad covers only part of the FBO; width
         // and height are cast to uint, so negatives wrap.
         gl.Viewport(0, 0, (uint)width, (uint)height);
 
         // Clear to black
         gl.ClearColor(0f, 0f, 0f, 1f);
-        // 16384 is 0x4000, the colour-buffer bit; depth and stencil are not cleared.
-        gl.Clear(16384u); // GL_COLOR_BUFFER_BIT
+        // Only the colour buffer is cleared; depth and stencil are not.
+        gl.Clear((uint)ClearBufferMask.ColorBufferBit);
 
         // Use shader program
         gl.UseProgram(_shaderProgram);
@@ -162,7 +162,7 @@ public sealed class ShaderSource : IGlContentSource
         gl.BindVertexArray(_vao);
         // Six vertices equal two triangles built in CreateFullscreenQuad; changing the vertex
         // array requires changing this count.
-        gl.DrawArrays(Silk.NET.OpenGL.PrimitiveType.Triangles, 0, 6);
+        gl.DrawArrays(PrimitiveType.Triangles, 0, 6);
         gl.BindVertexArray(0);
     }
 
@@ -176,7 +176,7 @@ public sealed class ShaderSource : IGlContentSource
         gl.ShaderSource(vertexShader, vertexSource);
         gl.CompileShader(vertexShader);
         
-        gl.GetShader(vertexShader, Silk.NET.OpenGL.ShaderParameterName.CompileStatus, out var vertexStatus);
+        gl.GetShader(vertexShader, ShaderParameterName.CompileStatus, out var vertexStatus);
         if (vertexStatus != (int)GLEnum.True)
         {
             var infoLog = gl.GetShaderInfoLog(vertexShader);
@@ -189,7 +189,7 @@ public sealed class ShaderSource : IGlContentSource
         gl.ShaderSource(fragmentShader, fragmentSource);
         gl.CompileShader(fragmentShader);
         
-        gl.GetShader(fragmentShader, Silk.NET.OpenGL.ShaderParameterName.CompileStatus, out var fragmentStatus);
+        gl.GetShader(fragmentShader, ShaderParameterName.CompileStatus, out var fragmentStatus);
         if (fragmentStatus != (int)GLEnum.True)
         {
             var infoLog = gl.GetShaderInfoLog(fragmentShader);
@@ -249,25 +249,24 @@ public sealed class ShaderSource : IGlContentSource
         gl.BindVertexArray(_vao);
 
         _vbo = gl.GenBuffer();
-        gl.BindBuffer(Silk.NET.OpenGL.BufferTargetARB.ArrayBuffer, _vbo);
+        gl.BindBuffer(BufferTargetARB.ArrayBuffer, _vbo);
         
         fixed (float* v = vertices)
         {
-            gl.BufferData(Silk.NET.OpenGL.BufferTargetARB.ArrayBuffer, 
+            gl.BufferData(BufferTargetARB.ArrayBuffer, 
                          (nuint)(vertices.Length * sizeof(float)), 
                          v, 
-                         Silk.NET.OpenGL.BufferUsageARB.StaticDraw);
+                         BufferUsageARB.StaticDraw);
         }
 
         // Position attribute (location = 0)
-        Silk.NET.OpenGL.VertexAttribPointerType attr1 = Silk.NET.OpenGL.VertexAttribPointerType.Float;
         // The stride is 16 bytes (four floats per vertex); position takes the first two floats at
         // offset 0.
-        gl.VertexAttribPointer(0, 2, attr1, false, 4 * sizeof(float), (void*)0);
+        gl.VertexAttribPointer(0, 2, VertexAttribPointerType.Float, false, 4 * sizeof(float), (void*)0);
         gl.EnableVertexAttribArray(0);
 
         // UV attribute (location = 1)
-        gl.VertexAttribPointer(1, 2, attr1, false, 4 * sizeof(float), (void*)(2 * sizeof(float)));
+        gl.VertexAttribPointer(1, 2, VertexAttribPointerType.Float, false, 4 * sizeof(float), (void*)(2 * sizeof(float)));
         gl.EnableVertexAttribArray(1);
 
         // Unbinding the VAO keeps later buffer or attribute calls from modifying this quad's
