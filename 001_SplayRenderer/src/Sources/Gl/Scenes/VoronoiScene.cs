@@ -42,12 +42,11 @@ public sealed class VoronoiScene : BaseShaderScene, IStatefulScene
 		var random = new Random(3);
 		// Seeded with 3, so the noise and therefore the cell layout is identical on every run and
 		// every instance.
-		var noise = new byte[256 * 256 * 4];
-		for (var i = 0; i < noise.Length; i++)
-			noise[i] = (byte)(random.Next() & 0xFF);
 		// Kept in memory because the GL texture can only be created once a context exists, in
 		// OnInitialized.
-		_noise = noise;
+		_noise = new byte[256 * 256 * 4];
+		for (var i = 0; i < _noise.Length; i++)
+			_noise[i] = (byte)(random.Next() & 0xFF);
 
 		// Apply variation if specified
 		if (variationName != null)
@@ -81,10 +80,10 @@ public sealed class VoronoiScene : BaseShaderScene, IStatefulScene
 	protected override unsafe void OnInitialized()
 	{
 		// Create noise texture matching ShaderToy's iChannel0 (256x256 RGBA)
-		_noiseTextureSilk = _gl.GenTexture();
+		_noiseTexture = _gl.GenTexture();
 		// The size 256 here must match the byte array length and the 256.0 divisor in the shader's
 		// hash2.
-		_gl.BindTexture(TextureTarget.Texture2D, _noiseTextureSilk);
+		_gl.BindTexture(TextureTarget.Texture2D, _noiseTexture);
 
 		fixed (byte* ptr = _noise)
 			_gl.TexImage2D(TextureTarget.Texture2D, 0, (int)InternalFormat.Rgba8, 256, 256, 0, Silk.NET.OpenGL.PixelFormat.Rgba, PixelType.UnsignedByte, ptr);
@@ -104,7 +103,7 @@ public sealed class VoronoiScene : BaseShaderScene, IStatefulScene
 	public override void DeInitialize(IGLContext gl)
 	{
 		// The texture is deleted before base cleanup, while the context is still usable.
-		gl.DeleteTexture(_noiseTextureSilk);
+		gl.DeleteTexture(_noiseTexture);
 		base.DeInitialize(gl);
 	}
 
@@ -145,7 +144,7 @@ public sealed class VoronoiScene : BaseShaderScene, IStatefulScene
 		// Bind noise texture to texture unit 0
 		gl.ActiveTexture(TextureUnit.Texture0);
 		// Must stay on unit 0, matching the sampler value set on the next line.
-		gl.BindTexture(TextureTarget.Texture2D, _noiseTextureSilk);
+		gl.BindTexture(TextureTarget.Texture2D, _noiseTexture);
 		_shader.SetUniform(_iChannel0Location, 0);
 
 		DrawQuad(gl);
@@ -186,7 +185,7 @@ public sealed class VoronoiScene : BaseShaderScene, IStatefulScene
 	private int _backgroundColorLocation;
 	private int _iChannel0Location;
 
-	private uint _noiseTextureSilk;
+	private uint _noiseTexture;
 
 	#endregion
 
