@@ -51,11 +51,11 @@ public static class RenderApiServer
     /// <summary>
     ///     Initializes the server with the render engine and splay-core port.
     /// </summary>
-    public static void Initialize(CanvasRenderEngine? engine, string? engineError, int enginePort)
+    public static void Initialize(CanvasRenderEngine? engine, string? engineError, int splayCorePort)
     {
         _engine = engine;
         _engineError = engineError;
-        _splayCoreUrl = $"http://localhost:{enginePort}";
+        _splayCoreUrl = $"http://localhost:{splayCorePort}";
     }
 
     /// <summary>
@@ -339,7 +339,7 @@ public static class RenderApiServer
         CancellationToken ct)
     {
         uint bakeId = 0;
-        System.Net.WebSockets.ClientWebSocket? bakeWs = null;
+        ClientWebSocket? bakeWs = null;
 
         try
         {
@@ -463,8 +463,7 @@ public static class RenderApiServer
                 // Dispose on the render thread to avoid racing the render loop's CopyRgb24To.
                 if (_engine != null)
                 {
-                    var output = gatherOutput;
-                    _engine.QueueOnRenderThread(() => output.Dispose());
+                    _engine.QueueOnRenderThread(() => gatherOutput.Dispose());
                 }
                 else
                 {

@@ -1,11 +1,5 @@
 namespace Splay.Renderer.Service.Models;
 
-using System;
-using System.Collections.Generic;
-using Silk.NET.OpenGL;
-using Splay.Renderer;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using Splay.Renderer.Composition.Models;
 
 public record BakeStatus(double Progress, string State);
