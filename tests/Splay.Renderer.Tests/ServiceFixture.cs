@@ -30,7 +30,7 @@ public sealed class ServiceFixture : IAsyncLifetime
     public async Task<HttpClient> StartServiceAsync(int splayCorePort)
     {
         var port = FreePort();
-        await StartAsync("002_SplayRendererService/bin/{0}/net10.0/Splay.Renderer.Service.dll", port, "/api/health", HttpStatusCode.OK,
+        await StartAsync("Splay.Renderer.Service/bin/{0}/net10.0/Splay.Renderer.Service.dll", port, "/api/health", HttpStatusCode.OK,
             $"--SplayCorePort={splayCorePort}");
         return new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
     }
